@@ -140,6 +140,7 @@ namespace DalvaRia
             });
             // ApplyStrategySpec tools (special: spreads spec_json across individual parameters)
             builder.Services.AddSingleton<Tools.BBT_ApplySpecTools>();
+            builder.Services.AddSingleton<Tools.BBT_SpecDebugTools>();
             // IndicatorValue tools (special: DB calls with DataDB connection)
             builder.Services.AddSingleton<Tools.BBT_IndicatorValueTools>(sp =>
             {
@@ -447,7 +448,7 @@ namespace DalvaRia
                             userId: userIdHeader,
                             schema: resolvedSchema,
                             toolName: request.Name,
-                            arguments: argsAugmented,
+                            args: argsAugmented,
                             resultText: result);
                     }
                     catch
@@ -1222,17 +1223,17 @@ namespace DalvaRia
                             GetInt(args, "accuracy_ms", 60000)
                         ),
                         "create_dsl_indicator" => await svcTrigger.CreateDslIndicator(
-                            strategyId: GetLong(args, "strategy_id"),
+                            strategy_id: GetLong(args, "strategy_id"),
                             name: GetString(args, "name"),
-                            dslJson: GetJsonOrString(args, "dsl_json"),
-                            accuracyMs: GetInt(args, "accuracy_ms", 60000)
+                            dsl_json: GetJsonOrString(args, "dsl_json"),
+                            accuracy_ms: GetInt(args, "accuracy_ms", 60000)
                         ),
                         "lint_dsl_json" => await svcTrigger.LintDslJson(
-                            dslJson: GetJsonOrString(args, "dsl_json")),
+                            dsl_json: GetJsonOrString(args, "dsl_json")),
                             "get_dsl_schema" => await svcTrigger.GetDslSchema(),
 
                             "explain_dsl_json" => await svcTrigger.ExplainDslJson(
-                                dslJson: GetJsonOrString(args, "dsl_json")),
+                                dsl_json: GetJsonOrString(args, "dsl_json")),
                         "create_weekday_trigger" => await svcTrigger.CreateWeekdayTrigger(
                             GetLong(args, "indicator_id"),
                             GetString(args, "name", "Weekday Trigger"),
@@ -1295,13 +1296,13 @@ namespace DalvaRia
                             GetInt(args, "fire_type", 3)
                         ),
                         "create_every_minute_when_true_trigger" => await svcTrigger.CreateEveryMinuteWhenTrueTrigger(
-                            indicatorId: GetLong(args, "indicator_id"),
+                            indicator_id: GetLong(args, "indicator_id"),
                             name: GetString(args, "name", "Every Minute When True"),
-                            minGapMinutes: GetInt(args, "min_gap_minutes", 0),
-                            maxHitsPerDay: GetInt(args, "max_hits_per_day", 0),
-                            sessionStart: GetString(args, "session_start", "09:30"),
-                            sessionEnd: GetString(args, "session_end", "16:00"),
-                            fireType: GetInt(args, "fire_type", 3)
+                            min_gap_minutes: GetInt(args, "min_gap_minutes", 0),
+                            max_hits_per_day: GetInt(args, "max_hits_per_day", 0),
+                            session_start: GetString(args, "session_start", "09:30"),
+                            session_end: GetString(args, "session_end", "16:00"),
+                            fire_type: GetInt(args, "fire_type", 3)
                         ),
                         "validate_strategy_readiness" => await svcTrigger.ValidateStrategyReadiness(
                             GetLong(args, "strategy_id")
@@ -1406,18 +1407,18 @@ namespace DalvaRia
                 case "get_run_summary":
                     var svcRunStats = sp.GetRequiredService<Tools.BBT_RunStatsTools>();
                     return await svcRunStats.GetRunSummary(
-                        runId: GetLong(args, "run_id"),
-                        useSlippage: GetBool(args, "use_slippage", true),
-                        useFees: GetBool(args, "use_fees", true),
-                        capNonOpeningLossesAtSl: GetBool(args, "cap_non_opening_losses_at_sl", true),
-                        startCapital: GetDouble(args, "start_capital", 10000.0),
-                        useWeekdayFilter: GetBool(args, "use_weekday_filter", false),
-                        selectedWeekdays: GetNullableIntArray(args, "selected_weekdays"),
-                        useTimeFilter: GetBool(args, "use_time_filter", false),
-                        selectedTimes: GetNullableStringArray(args, "selected_times"),
-                        useDateFilter: GetBool(args, "use_date_filter", false),
-                        dateFrom: GetNullableString(args, "date_from"),
-                        dateTo: GetNullableString(args, "date_to")
+                        run_id: GetLong(args, "run_id"),
+                        use_slippage: GetBool(args, "use_slippage", true),
+                        use_fees: GetBool(args, "use_fees", true),
+                        cap_non_opening_losses_at_sl: GetBool(args, "cap_non_opening_losses_at_sl", true),
+                        start_capital: GetDouble(args, "start_capital", 10000.0),
+                        use_weekday_filter: GetBool(args, "use_weekday_filter", false),
+                        selected_weekdays: GetNullableIntArray(args, "selected_weekdays"),
+                        use_time_filter: GetBool(args, "use_time_filter", false),
+                        selected_times: GetNullableStringArray(args, "selected_times"),
+                        use_date_filter: GetBool(args, "use_date_filter", false),
+                        date_from: GetNullableString(args, "date_from"),
+                        date_to: GetNullableString(args, "date_to")
                     );
 
                 case "enqueue_strategy_run":

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using BBT_StrategySpec.Core;
 using DalvaRia.Services;
 using DalvaRia.Specs;
 using DalvaRia.Tools;

@@ -1,6 +1,3 @@
-using SYSAFEN_StrategySpec.Core.Models;
-using SYSAFEN_StrategySpec.Core.Specs.Extensions;
-using SYSAFEN_StrategySpec.Core.Validation;
 using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;
@@ -21,7 +18,7 @@ namespace DalvaRia
     /// Static bridge from the tool server to Program's non-public static ExecuteTool and
     /// GetAvailableTools, found by reflection because they are not callable directly from here.
     /// </summary>
-    public static class SYSAFEN_ToolDispatcher
+    public static class BBT_ToolDispatcher
     {
         /// <summary>
         /// Looked up once at type load; null means no static non-public method with that name

@@ -71,7 +71,7 @@ public sealed class BBT_IndicatorValueTools
         await using (var cmd = new MySqlCommand("SELECT strategy_id, type, config_json, accuracy_ms FROM strategy_indicator WHERE id=@id", conn))
         {
             cmd.Parameters.AddWithValue("@id", indicator_id);
-            await using var reader = await cmd.ExecuteReaderAsync();
+            await using var reader = (MySqlDataReader)await cmd.ExecuteReaderAsync();
             BBT_FileLogger.Log("[SQL_EXECUTE] GenerateIndicatorValues:LoadIndicator");
             if (!await reader.ReadAsync())
                 return JsonSerializer.Serialize(new { success = false, error = $"Indikator {indicator_id} nicht gefunden." }, new JsonSerializerOptions
@@ -218,7 +218,7 @@ public sealed class BBT_IndicatorValueTools
             conn))
         {
             cmd.Parameters.AddWithValue("@iid", indicator_id);
-            await using var reader = await cmd.ExecuteReaderAsync();
+            await using var reader = (MySqlDataReader)await cmd.ExecuteReaderAsync();
 
             while (await reader.ReadAsync())
             {
@@ -296,7 +296,7 @@ public sealed class BBT_IndicatorValueTools
             if (to.HasValue) cmd.Parameters.AddWithValue("@to", to.Value);
             cmd.Parameters.AddWithValue("@lim", limit);
 
-            await using var reader = await cmd.ExecuteReaderAsync();
+            await using var reader = (MySqlDataReader)await cmd.ExecuteReaderAsync();
             while (await reader.ReadAsync())
             {
                 var ts = reader.GetDateTime("ts");

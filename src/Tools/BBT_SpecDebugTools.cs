@@ -13,12 +13,12 @@ namespace DalvaRia.Tools
     /// Parse -> Canonicalize -> Preflight -> AutoRepair.
     /// </summary>
     [McpServerToolType]
-    public sealed class SYSAFEN_SpecDebugTools
+    public sealed class BBT_SpecDebugTools
     {
-        private readonly SYSAFEN_StrategySpecParser _parser;
-        private readonly SYSAFEN_StrategySpecPreflightValidator _validator;
+        private readonly BBT_StrategySpecParser _parser;
+        private readonly BBT_StrategySpecPreflightValidator _validator;
 
-        public SYSAFEN_SpecDebugTools(SYSAFEN_StrategySpecParser parser, SYSAFEN_StrategySpecPreflightValidator validator)
+        public BBT_SpecDebugTools(BBT_StrategySpecParser parser, BBT_StrategySpecPreflightValidator validator)
         {
             _parser = parser ?? throw new ArgumentNullException(nameof(parser));
             _validator = validator ?? throw new ArgumentNullException(nameof(validator));
@@ -39,7 +39,7 @@ namespace DalvaRia.Tools
             // carries a code and a message.
             if (!_parser.TryParseV1(spec_json, out var spec, out var errorCode, out var errorMessage, out var errorDetails))
             {
-                return SYSAFEN_ToolResult.Error(
+                return BBT_ToolResult.Error(
                     errorCode ?? "SPEC_PARSE_ERROR",
                     errorMessage ?? "Spec parse failed.",
                     errorDetails);
@@ -53,7 +53,7 @@ namespace DalvaRia.Tools
             string rawJson = spec.RootRaw.GetRawText();
 
             // Canonicalization
-            if (SYSAFEN_StrategySpecCanonicalizer.TryCanonicalizeRedundantGateIndicators(rawJson, out var canonicalized, out var log))
+            if (BBT_StrategySpecCanonicalizer.TryCanonicalizeRedundantGateIndicators(rawJson, out var canonicalized, out var log))
             {
                 canonicalizationLog.AddRange(log);
                 // The canonicalized text is parsed again because the schedule-host step and the
@@ -61,19 +61,19 @@ namespace DalvaRia.Tools
                 // ends the dry run instead of being validated.
                 if (!_parser.TryParseV1(canonicalized, out spec, out _, out _, out _))
                 {
-                    return SYSAFEN_ToolResult.Error("SPEC_CANONICALIZE_FAILED", "Canonicalizer produced invalid spec (gate).", null);
+                    return BBT_ToolResult.Error("SPEC_CANONICALIZE_FAILED", "Canonicalizer produced invalid spec (gate).", null);
                 }
                 rawJson = spec.RootRaw.GetRawText();
             }
 
             // This step runs on the output of the gate canonicalization, so the order of the two
             // steps decides which input each one sees.
-            if (SYSAFEN_StrategySpecCanonicalizer.TryCanonicalizeRedundantScheduleHosts(rawJson, out var canonicalized2, out var log2))
+            if (BBT_StrategySpecCanonicalizer.TryCanonicalizeRedundantScheduleHosts(rawJson, out var canonicalized2, out var log2))
             {
                 canonicalizationLog.AddRange(log2);
                 if (!_parser.TryParseV1(canonicalized2, out spec, out _, out _, out _))
                 {
-                    return SYSAFEN_ToolResult.Error("SPEC_CANONICALIZE_FAILED", "Canonicalizer produced invalid spec (schedule host).", null);
+                    return BBT_ToolResult.Error("SPEC_CANONICALIZE_FAILED", "Canonicalizer produced invalid spec (schedule host).", null);
                 }
                 rawJson = spec.RootRaw.GetRawText();
             }
@@ -90,7 +90,7 @@ namespace DalvaRia.Tools
                 // that cannot converge cannot loop forever.
                 for (int pass = 1; pass <= 2; pass++)
                 {
-                    if (!SYSAFEN_StrategySpecAutoRepair.TryApplyFixSuggestions(spec, preflight, out var patched, out var passLog))
+                    if (!BBT_StrategySpecAutoRepair.TryApplyFixSuggestions(spec, preflight, out var patched, out var passLog))
                     {
                         break;
                     }
@@ -130,7 +130,7 @@ namespace DalvaRia.Tools
                 repairedSpecJson = include_specs ? (repairedJson ?? rawJson) : null
             };
 
-            return SYSAFEN_ToolResult.Ok("dry_run_apply_strategy_spec_result", data: data);
+            return BBT_ToolResult.Ok("dry_run_apply_strategy_spec_result", data: data);
         }
     }
 }

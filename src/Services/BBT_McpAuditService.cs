@@ -11,22 +11,22 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace DalvaRia.Services;
 
 /// <summary>
-/// מתעד שימוש ב-MCP בטבלה ייעודית ב-`SYSAFEN`. כשל בכתיבה נרשם בלוג בלבד ואינו מופל.
+/// מתעד שימוש ב-MCP בטבלה ייעודית ב-`BBT`. כשל בכתיבה נרשם בלוג בלבד ואינו מופל.
 /// </summary>
-public sealed class SYSAFEN_McpAuditService
+public sealed class BBT_McpAuditService
 {
-    private readonly SYSAFEN_DatabaseService _db;
-    private readonly ILogger<SYSAFEN_McpAuditService> _logger;
+    private readonly BBT_DatabaseService _db;
+    private readonly ILogger<BBT_McpAuditService> _logger;
     /// <summary>
     /// Set only after the CREATE TABLE succeeds, so a failed attempt is retried on the next write;
     /// concurrent first calls may each run the idempotent CREATE.
     /// </summary>
     private volatile bool _schemaEnsured;
 
-    public SYSAFEN_McpAuditService(SYSAFEN_DatabaseService db, ILogger<SYSAFEN_McpAuditService>? logger = null)
+    public BBT_McpAuditService(BBT_DatabaseService db, ILogger<BBT_McpAuditService>? logger = null)
     {
         _db = db ?? throw new ArgumentNullException(nameof(db));
-        _logger = logger ?? NullLogger<SYSAFEN_McpAuditService>.Instance;
+        _logger = logger ?? NullLogger<BBT_McpAuditService>.Instance;
     }
 
     public async Task TryWriteAsync(
@@ -88,7 +88,7 @@ public sealed class SYSAFEN_McpAuditService
             await _db.ExecuteInAuthDbAsync(async conn =>
             {
                 var cmd = new MySqlCommand(@"
-INSERT INTO `SYSAFEN`.`mcp_audit_log`
+INSERT INTO `BBT`.`mcp_audit_log`
 (`created_utc`,`request_id`,`user_id`,`schema_name`,`tool_name`,`ok`,`warnings_count`,`spec_sha256`)
 VALUES (UTC_TIMESTAMP(), @rid, @uid, @schema, @tool, @ok, @warnings, @spechash)
 ", conn);
@@ -115,7 +115,7 @@ VALUES (UTC_TIMESTAMP(), @rid, @uid, @schema, @tool, @ok, @warnings, @spechash)
         await _db.ExecuteInAuthDbAsync(async conn =>
         {
             var cmd = new MySqlCommand(@"
-CREATE TABLE IF NOT EXISTS `SYSAFEN`.`mcp_audit_log` (
+CREATE TABLE IF NOT EXISTS `BBT`.`mcp_audit_log` (
   `id` BIGINT NOT NULL AUTO_INCREMENT,
   `created_utc` DATETIME NOT NULL,
   `request_id` VARCHAR(64) NOT NULL,

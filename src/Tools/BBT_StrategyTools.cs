@@ -7,15 +7,15 @@ using DalvaRia.Services;
 namespace DalvaRia.Tools;
 
 [McpServerToolType]
-public class SYSAFEN_StrategyTools
+public class BBT_StrategyTools
 {
-    private readonly SYSAFEN_DatabaseService _db;
+    private readonly BBT_DatabaseService _db;
 
     /// <summary>
     /// The database service is supplied through the constructor, and every tool method uses this
     /// same instance.
     /// </summary>
-    public SYSAFEN_StrategyTools(SYSAFEN_DatabaseService db)
+    public BBT_StrategyTools(BBT_DatabaseService db)
     {
         _db = db;
     }
@@ -30,7 +30,7 @@ public class SYSAFEN_StrategyTools
         // An empty table yields a successful result with an empty array rather than an error.
         if (strategies.Count == 0)
         {
-            return SYSAFEN_ToolResult.Ok("strategy_list", null, null, null, null, null, new { strategies = Array.Empty<object>() });
+            return BBT_ToolResult.Ok("strategy_list", null, null, null, null, null, new { strategies = Array.Empty<object>() });
         }
 
         var payload = strategies.Select(s => new
@@ -42,7 +42,7 @@ public class SYSAFEN_StrategyTools
             created_at = s.CreatedAt.ToString("yyyy-MM-dd")
         }).ToArray();
 
-        return SYSAFEN_ToolResult.Ok("strategy_list", null, null, null, null, null, new { strategies = payload });
+        return BBT_ToolResult.Ok("strategy_list", null, null, null, null, null, new { strategies = payload });
     }
 
     [McpServerTool(Name = "create_strategy")]
@@ -70,16 +70,16 @@ public class SYSAFEN_StrategyTools
 
         if (string.IsNullOrWhiteSpace(name))
         {
-            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "Name darf nicht leer sein.");
+            return BBT_ToolResult.Error("VALIDATION_ERROR", "Name darf nicht leer sein.");
         }
 
         if (string.IsNullOrWhiteSpace(symbol))
-            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "Symbol darf nicht leer sein.");
+            return BBT_ToolResult.Error("VALIDATION_ERROR", "Symbol darf nicht leer sein.");
 
         // ENTERPRISE: Validate date formats
         if (!DateTime.TryParse(backtest_start_date, out var startDate))
         {
-            return SYSAFEN_ToolResult.Error(
+            return BBT_ToolResult.Error(
                 "VALIDATION_ERROR",
                 "backtest_start_date muss im Format 'YYYY-MM-DD' sein.",
                 new { backtest_start_date });
@@ -87,7 +87,7 @@ public class SYSAFEN_StrategyTools
 
         if (!DateTime.TryParse(backtest_end_date, out var endDate))
         {
-            return SYSAFEN_ToolResult.Error(
+            return BBT_ToolResult.Error(
                 "VALIDATION_ERROR",
                 "backtest_end_date muss im Format 'YYYY-MM-DD' sein.",
                 new { backtest_end_date });
@@ -96,7 +96,7 @@ public class SYSAFEN_StrategyTools
         // ENTERPRISE: Ensure end date is after start date
         if (endDate <= startDate)
         {
-            return SYSAFEN_ToolResult.Error(
+            return BBT_ToolResult.Error(
                 "VALIDATION_ERROR",
                 "backtest_end_date muss nach backtest_start_date liegen.",
                 new { backtest_start_date, backtest_end_date });
@@ -116,7 +116,7 @@ public class SYSAFEN_StrategyTools
 
         var id = await _db.CreateStrategyAsync(name, symbol.ToUpper(), configJson);
 
-        return SYSAFEN_ToolResult.Ok(
+        return BBT_ToolResult.Ok(
             "strategy",
             id,
             name,
@@ -155,10 +155,10 @@ public class SYSAFEN_StrategyTools
         // A false result from the database service is reported as NOT_FOUND.
         if (deleted)
         {
-            return SYSAFEN_ToolResult.Ok("strategy", strategy_id, data: new { deleted = true, strategy_id = strategy_id });
+            return BBT_ToolResult.Ok("strategy", strategy_id, data: new { deleted = true, strategy_id = strategy_id });
         }
 
-        return SYSAFEN_ToolResult.Error("NOT_FOUND", $"Strategie mit ID {strategy_id} wurde nicht gefunden.", new { strategy_id = strategy_id });
+        return BBT_ToolResult.Error("NOT_FOUND", $"Strategie mit ID {strategy_id} wurde nicht gefunden.", new { strategy_id = strategy_id });
     }
 
     [McpServerTool(Name = "update_strategy")]
@@ -186,7 +186,7 @@ public class SYSAFEN_StrategyTools
 
         if (strategy == null)
         {
-            return SYSAFEN_ToolResult.Error("NOT_FOUND", $"Strategie mit ID {strategy_id} nicht gefunden.", new { strategy_id });
+            return BBT_ToolResult.Error("NOT_FOUND", $"Strategie mit ID {strategy_id} nicht gefunden.", new { strategy_id });
         }
 
         // ConfigJSON aktualisieren falls eines der Settings geändert werden soll
@@ -227,7 +227,7 @@ public class SYSAFEN_StrategyTools
                 // date.
                 if (!DateTime.TryParse(backtest_start_date, out _))
                 {
-                    return SYSAFEN_ToolResult.Error(
+                    return BBT_ToolResult.Error(
                         "VALIDATION_ERROR",
                         "backtest_start_date muss im Format 'YYYY-MM-DD' sein.",
                         new { backtest_start_date });
@@ -239,7 +239,7 @@ public class SYSAFEN_StrategyTools
             {
                 if (!DateTime.TryParse(backtest_end_date, out _))
                 {
-                    return SYSAFEN_ToolResult.Error(
+                    return BBT_ToolResult.Error(
                         "VALIDATION_ERROR",
                         "backtest_end_date muss im Format 'YYYY-MM-DD' sein.",
                         new { backtest_end_date });
@@ -266,7 +266,7 @@ public class SYSAFEN_StrategyTools
         // existence was already confirmed above.
         if (!updated)
         {
-            return SYSAFEN_ToolResult.Error("NO_CHANGES", "Keine Änderungen vorgenommen (alle Werte waren bereits identisch oder keine Werte angegeben).", new { strategy_id });
+            return BBT_ToolResult.Error("NO_CHANGES", "Keine Änderungen vorgenommen (alle Werte waren bereits identisch oder keine Werte angegeben).", new { strategy_id });
         }
 
         // Erfolgsmeldung mit geänderten Feldern
@@ -280,7 +280,7 @@ public class SYSAFEN_StrategyTools
         if (use_margin != null) changes.Add($"Margin: {use_margin}");
         if (record_timeseries != null) changes.Add($"Timeseries: {record_timeseries}");
 
-        return SYSAFEN_ToolResult.Ok("strategy", strategy_id, data: new { strategy_id, changes = changes.ToArray() });
+        return BBT_ToolResult.Ok("strategy", strategy_id, data: new { strategy_id, changes = changes.ToArray() });
     }
 
     [McpServerTool(Name = "show_strategy_details")]
@@ -293,7 +293,7 @@ public class SYSAFEN_StrategyTools
 
         if (strategy == null)
         {
-            return SYSAFEN_ToolResult.Error("NOT_FOUND", $"Strategie mit ID {strategy_id} nicht gefunden.", new { strategy_id });
+            return BBT_ToolResult.Error("NOT_FOUND", $"Strategie mit ID {strategy_id} nicht gefunden.", new { strategy_id });
         }
 
         // Header
@@ -406,6 +406,6 @@ public class SYSAFEN_StrategyTools
         }
 
         // The whole report is returned as one text string in the details field.
-        return SYSAFEN_ToolResult.Ok("strategy_details", strategy_id, null, null, null, null, new { details = result });
+        return BBT_ToolResult.Ok("strategy_details", strategy_id, null, null, null, null, new { details = result });
     }
 }

@@ -11,7 +11,7 @@ namespace DalvaRia.Tools
     /// MCP Tools für Strategy Spec Schema/Constraints.
     /// </summary>
     [McpServerToolType]
-    public sealed class SYSAFEN_StrategySpecSchemaTools
+    public sealed class BBT_StrategySpecSchemaTools
     {
         [McpServerTool(Name = "get_strategy_spec_schema")]
         [Description("Gibt das serverseitige Schema/Contract für apply_strategy_spec (Spec v1) zurück: Kernfelder, erlaubte Enums, Trigger-Contracts, Weekday-Bitmask Mapping, DSL Wrapper Format.")]
@@ -50,7 +50,7 @@ namespace DalvaRia.Tools
                     required = new[] { "key", "group_key", "execution_type", "option_type", "criterion_name", "criterion_value1" },
                     executionTypes = new[] { "Buy", "Sell" },
                     optionTypes = new[] { "P", "C" },
-                    criterionNames = DalvaRia.Specs.SYSAFEN_LegCriterionNameCatalog.CanonicalNames,
+                    criterionNames = DalvaRia.Specs.BBT_LegCriterionNameCatalog.CanonicalNames,
                     optional = new[] { "name", "criterion_value2", "highest_in_range", "depend_leg_key", "stop_loss_pct", "take_profit_pct", "stop_loss_use_high", "slippage", "dsl_exit_json" },
                     notes = new[]
                     {

@@ -10,11 +10,11 @@ namespace DalvaRia.Tools;
 /// Jede Leg definiert, wie ein Kontrakt ausgewählt wird.
 /// </summary>
 [McpServerToolType]
-public class SYSAFEN_LegTools
+public class BBT_LegTools
 {
-    private readonly SYSAFEN_DatabaseService _db;
+    private readonly BBT_DatabaseService _db;
 
-    public SYSAFEN_LegTools(SYSAFEN_DatabaseService db)
+    public BBT_LegTools(BBT_DatabaseService db)
     {
         _db = db;
     }
@@ -89,7 +89,7 @@ public class SYSAFEN_LegTools
         // even after trimming.
         if (execution_type != "Sell" && execution_type != "Buy")
         {
-            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "execution_type muss 'Sell' oder 'Buy' sein.", new { execution_type });
+            return BBT_ToolResult.Error("VALIDATION_ERROR", "execution_type muss 'Sell' oder 'Buy' sein.", new { execution_type });
         }
         
         // Validate option_type
@@ -98,7 +98,7 @@ public class SYSAFEN_LegTools
         // later checks against "P" and "C" rely on this.
         if (option_type != "P" && option_type != "C")
         {
-            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "option_type muss 'P' (Put) oder 'C' (Call) sein.", new { option_type });
+            return BBT_ToolResult.Error("VALIDATION_ERROR", "option_type muss 'P' (Put) oder 'C' (Call) sein.", new { option_type });
         }
         
         // Validate criterion_name
@@ -108,13 +108,13 @@ public class SYSAFEN_LegTools
         // differently cased name would skip the adjustment.
         if (!validCriteria.Any(c => c.Equals(criterion_name, StringComparison.OrdinalIgnoreCase)))
         {
-            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", $"Ungültiges Kriterium '{criterion_name}'.", new { criterion_name, validCriteria });
+            return BBT_ToolResult.Error("VALIDATION_ERROR", $"Ungültiges Kriterium '{criterion_name}'.", new { criterion_name, validCriteria });
         }
         
         // Leg to Leg requires depend_leg_id
         if (criterion_name.StartsWith("Leg to Leg", StringComparison.OrdinalIgnoreCase) && !depend_leg_id.HasValue)
         {
-            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "'Leg to Leg' Kriterien benötigen eine depend_leg_id.", new { criterion_name });
+            return BBT_ToolResult.Error("VALIDATION_ERROR", "'Leg to Leg' Kriterien benötigen eine depend_leg_id.", new { criterion_name });
         }
 
         // ============================================================
@@ -185,7 +185,7 @@ public class SYSAFEN_LegTools
         bool autoAdjusted = needsSignAdjustment && (adjustedValue1 != criterion_value1 || adjustedValue2 != criterion_value2);
         // A value2 of 0 is reported as null, so a stored zero and "not set" look the same in the
         // response. The array lists the suggested next tools in order.
-        return SYSAFEN_ToolResult.Ok("leg", id, $"{execution_type} {optionTypeName}", new
+        return BBT_ToolResult.Ok("leg", id, $"{execution_type} {optionTypeName}", new
         {
             leg_id = id,
             group_id,
@@ -257,7 +257,7 @@ public class SYSAFEN_LegTools
             execution_type = execution_type.Trim();
             if (execution_type != "Sell" && execution_type != "Buy")
             {
-                return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "execution_type muss 'Sell' oder 'Buy' sein.", new { execution_type });
+                return BBT_ToolResult.Error("VALIDATION_ERROR", "execution_type muss 'Sell' oder 'Buy' sein.", new { execution_type });
             }
         }
         
@@ -267,7 +267,7 @@ public class SYSAFEN_LegTools
             option_type = option_type.Trim().ToUpper();
             if (option_type != "P" && option_type != "C")
             {
-                return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "option_type muss 'P' oder 'C' sein.", new { option_type });
+                return BBT_ToolResult.Error("VALIDATION_ERROR", "option_type muss 'P' oder 'C' sein.", new { option_type });
             }
         }
 
@@ -284,7 +284,7 @@ public class SYSAFEN_LegTools
         // cases cannot be told apart here.
         if (!updated)
         {
-            return SYSAFEN_ToolResult.Error("NO_CHANGES", "Keine Änderungen vorgenommen (Leg nicht gefunden oder keine Werte angegeben).", new { leg_id });
+            return BBT_ToolResult.Error("NO_CHANGES", "Keine Änderungen vorgenommen (Leg nicht gefunden oder keine Werte angegeben).", new { leg_id });
         }
         
         // The change list is built from the inputs, not read back from the database, so it shows
@@ -311,7 +311,7 @@ public class SYSAFEN_LegTools
         if (clear_slippage) changes.Add("Slippage: entfernt");
         if (clear_dsl_exit_json) changes.Add("DSL Exit: entfernt");
         
-        return SYSAFEN_ToolResult.Ok("leg", leg_id, null, new { leg_id, changes = changes.ToArray() });
+        return BBT_ToolResult.Ok("leg", leg_id, null, new { leg_id, changes = changes.ToArray() });
     }
 
     [McpServerTool(Name = "delete_leg")]
@@ -332,9 +332,9 @@ public class SYSAFEN_LegTools
         bool deleted = await _db.DeleteLegAsync(leg_id);
         if (deleted)
         {
-            return SYSAFEN_ToolResult.Ok("leg", leg_id, null, new { deleted = true, leg_id });
+            return BBT_ToolResult.Ok("leg", leg_id, null, new { deleted = true, leg_id });
         }
-        return SYSAFEN_ToolResult.Error("NOT_FOUND", $"Leg mit ID {leg_id} wurde nicht gefunden.", new { leg_id });
+        return BBT_ToolResult.Error("NOT_FOUND", $"Leg mit ID {leg_id} wurde nicht gefunden.", new { leg_id });
     }
 
     [McpServerTool(Name = "list_legs")]
@@ -347,7 +347,7 @@ public class SYSAFEN_LegTools
         // so callers need no special case.
         if (legs.Count == 0)
         {
-            return SYSAFEN_ToolResult.Ok("leg_list", null, null, null, null, null, new { group_id, legs = Array.Empty<object>() });
+            return BBT_ToolResult.Ok("leg_list", null, null, null, null, null, new { group_id, legs = Array.Empty<object>() });
         }
         
         var payload = legs.Select(leg => new
@@ -364,7 +364,7 @@ public class SYSAFEN_LegTools
             leg.TakeProfitPct
         }).ToArray();
         
-        return SYSAFEN_ToolResult.Ok("leg_list", null, null, null, null, null, new { group_id, legs = payload });
+        return BBT_ToolResult.Ok("leg_list", null, null, null, null, null, new { group_id, legs = payload });
     }
 
     [McpServerTool(Name = "quick_sell_put")]
@@ -379,7 +379,7 @@ public class SYSAFEN_LegTools
         // runs before CreateLeg makes the value negative for the put, so the caller must pass a
         // positive delta.
         if (delta < 0.01m || delta > 0.50m)
-            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "Delta sollte zwischen 0.01 und 0.50 liegen (1-50 Delta).", new { delta });
+            return BBT_ToolResult.Error("VALIDATION_ERROR", "Delta sollte zwischen 0.01 und 0.50 liegen (1-50 Delta).", new { delta });
         // CreateLeg turns the delta negative for this put, so 0.16 is stored as -0.16.
         return await CreateLeg(group_id, "Sell", "P", "Delta", delta, 0, true, null, stop_loss_pct, take_profit_pct);
     }
@@ -395,7 +395,7 @@ public class SYSAFEN_LegTools
         // The call delta is checked for the same inclusive range of 0.01 to 0.50 and stored
         // positive.
         if (delta < 0.01m || delta > 0.50m)
-            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "Delta sollte zwischen 0.01 und 0.50 liegen.", new { delta });
+            return BBT_ToolResult.Error("VALIDATION_ERROR", "Delta sollte zwischen 0.01 und 0.50 liegen.", new { delta });
         return await CreateLeg(group_id, "Sell", "C", "Delta", delta, 0, true, null, stop_loss_pct, take_profit_pct);
     }
 
@@ -406,7 +406,7 @@ public class SYSAFEN_LegTools
         [Description("Delta-Wert, z.B. 0.05 für 5 Delta (typisch für Absicherung)")] decimal delta)
     {
         if (delta < 0.01m || delta > 0.50m)
-            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "Delta sollte zwischen 0.01 und 0.50 liegen.", new { delta });
+            return BBT_ToolResult.Error("VALIDATION_ERROR", "Delta sollte zwischen 0.01 und 0.50 liegen.", new { delta });
         // This relies on CreateLeg's defaults: value2 of 0, highest_in_range true, no reference
         // leg, and no stop loss, take profit or slippage. Delta 0.05 is stored as -0.05.
         return await CreateLeg(group_id, "Buy", "P", "Delta", delta);
@@ -419,7 +419,7 @@ public class SYSAFEN_LegTools
         [Description("Delta-Wert, z.B. 0.05 für 5 Delta (typisch für Absicherung)")] decimal delta)
     {
         if (delta < 0.01m || delta > 0.50m)
-            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "Delta sollte zwischen 0.01 und 0.50 liegen.", new { delta });
+            return BBT_ToolResult.Error("VALIDATION_ERROR", "Delta sollte zwischen 0.01 und 0.50 liegen.", new { delta });
         // This uses the same defaults as quick_buy_put. The delta stays positive for a call.
         return await CreateLeg(group_id, "Buy", "C", "Delta", delta);
     }
@@ -443,7 +443,7 @@ public class SYSAFEN_LegTools
         // There the put sign rule turns 100 into -100, meaning 100 points below the referenced
         // leg's strike.
         if (offset_points <= 0)
-            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "offset_points muss positiv sein (z.B. 100 für 100 Punkte Abstand).", new { offset_points });
+            return BBT_ToolResult.Error("VALIDATION_ERROR", "offset_points muss positiv sein (z.B. 100 für 100 Punkte Abstand).", new { offset_points });
         
         // Long Put (Buy) mit Leg to Leg Strike Offset
         return await CreateLeg(
@@ -475,7 +475,7 @@ public class SYSAFEN_LegTools
         // This is the same positive-only check as the put version. For a call, CreateLeg keeps 100
         // as +100, meaning above the referenced leg's strike.
         if (offset_points <= 0)
-            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "offset_points muss positiv sein (z.B. 100 für 100 Punkte Abstand).", new { offset_points });
+            return BBT_ToolResult.Error("VALIDATION_ERROR", "offset_points muss positiv sein (z.B. 100 für 100 Punkte Abstand).", new { offset_points });
         
         // Long Call (Buy) mit Leg to Leg Strike Offset
         return await CreateLeg(

@@ -5,11 +5,11 @@ using DalvaRia.Services;
 namespace DalvaRia.Tools;
 
 [McpServerToolType]
-public class SYSAFEN_LegGroupTools
+public class BBT_LegGroupTools
 {
-    private readonly SYSAFEN_DatabaseService _db;
+    private readonly BBT_DatabaseService _db;
 
-    public SYSAFEN_LegGroupTools(SYSAFEN_DatabaseService db)
+    public BBT_LegGroupTools(BBT_DatabaseService db)
     {
         _db = db;
     }
@@ -35,19 +35,19 @@ StopLoss/TakeProfit werden auf Gruppenebene angewendet.")]
         // created.
         if (string.IsNullOrWhiteSpace(name))
         {
-            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "Name darf nicht leer sein.");
+            return BBT_ToolResult.Error("VALIDATION_ERROR", "Name darf nicht leer sein.");
         }
 
         // Only quantity is range-checked; contracts_factor, the DTE bounds and the exit factors go
         // to the database as given, including a min above max.
         if (quantity < 1)
         {
-            return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "quantity muss mindestens 1 sein.", new { quantity });
+            return BBT_ToolResult.Error("VALIDATION_ERROR", "quantity muss mindestens 1 sein.", new { quantity });
         }
 
         var id = await _db.CreateLegGroupAsync(strategy_id, name, quantity, contracts_factor, min_dte_days, max_dte_days, stop_loss_pct, take_profit_pct, stop_loss_use_high, early_exit_ms, slippage);
         // The reply echoes the input values together with the new id rather than a re-read row.
-        return SYSAFEN_ToolResult.Ok(
+        return BBT_ToolResult.Ok(
             "leg_group",
             id,
             name,
@@ -109,7 +109,7 @@ BEISPIEL: StopLoss entfernen (auf NULL setzen)
         // caller cannot tell the two apart from the error code.
         if (!updated)
         {
-            return SYSAFEN_ToolResult.Error("NO_CHANGES", "Keine Änderungen vorgenommen (LegGroup nicht gefunden oder keine Werte angegeben).", new { group_id });
+            return BBT_ToolResult.Error("NO_CHANGES", "Keine Änderungen vorgenommen (LegGroup nicht gefunden oder keine Werte angegeben).", new { group_id });
         }
 
         // The change list is rebuilt from the arguments, not read back from the database, so it
@@ -137,7 +137,7 @@ BEISPIEL: StopLoss entfernen (auf NULL setzen)
         if (clear_slippage) changes.Add("Slippage: entfernt");
         if (clear_dsl_exit_json) changes.Add("DSL Exit: entfernt");
 
-        return SYSAFEN_ToolResult.Ok(
+        return BBT_ToolResult.Ok(
             "leg_group",
             group_id,
             null,
@@ -157,10 +157,10 @@ BEISPIEL: LegGroup entfernen
         var deleted = await _db.DeleteLegGroupAsync(group_id);
         if (deleted)
         {
-            return SYSAFEN_ToolResult.Ok("leg_group", group_id, null, new { deleted = true, group_id });
+            return BBT_ToolResult.Ok("leg_group", group_id, null, new { deleted = true, group_id });
         }
 
-        return SYSAFEN_ToolResult.Error("NOT_FOUND", $"LegGroup mit ID {group_id} wurde nicht gefunden.", new { group_id });
+        return BBT_ToolResult.Error("NOT_FOUND", $"LegGroup mit ID {group_id} wurde nicht gefunden.", new { group_id });
     }
 
     [McpServerTool(Name = "list_leg_groups")]
@@ -173,7 +173,7 @@ BEISPIEL: LegGroup entfernen
         // array rather than an error.
         if (groups.Count == 0)
         {
-            return SYSAFEN_ToolResult.Ok("leg_group_list", null, null, null, null, null, new { strategy_id, Groups = Array.Empty<object>() });
+            return BBT_ToolResult.Ok("leg_group_list", null, null, null, null, null, new { strategy_id, Groups = Array.Empty<object>() });
         }
 
         var result = new List<object>();
@@ -207,6 +207,6 @@ BEISPIEL: LegGroup entfernen
             });
         }
 
-        return SYSAFEN_ToolResult.Ok("leg_group_list", null, null, null, null, null, new { strategy_id, Groups = result.ToArray() });
+        return BBT_ToolResult.Ok("leg_group_list", null, null, null, null, null, new { strategy_id, Groups = result.ToArray() });
     }
 }

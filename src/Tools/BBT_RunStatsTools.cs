@@ -10,19 +10,19 @@ namespace DalvaRia.Tools
     /// MCP Tools für Run-Statistiken/Auswertungen (1:1 nah am Frontend run-analysis.js).
     /// </summary>
     [McpServerToolType]
-    public class SYSAFEN_RunStatsTools
+    public class BBT_RunStatsTools
     {
         /// <summary>
         /// The database service comes from the container; the statistics service is created here
         /// and depends only on the payload and the settings passed in.
         /// </summary>
-        private readonly SYSAFEN_DatabaseService _databaseService;
-        private readonly SYSAFEN_RunStatisticsService _runStatisticsService;
+        private readonly BBT_DatabaseService _databaseService;
+        private readonly BBT_RunStatisticsService _runStatisticsService;
 
-        public SYSAFEN_RunStatsTools(SYSAFEN_DatabaseService databaseService)
+        public BBT_RunStatsTools(BBT_DatabaseService databaseService)
         {
             _databaseService = databaseService;
-            _runStatisticsService = new SYSAFEN_RunStatisticsService();
+            _runStatisticsService = new BBT_RunStatisticsService();
         }
 
         [McpServerTool(Name = "get_run_summary")]
@@ -48,7 +48,7 @@ namespace DalvaRia.Tools
             // run_id never reaches the query.
             if (run_id <= 0)
             {
-                return SYSAFEN_ToolResult.Error("VALIDATION_ERROR", "run_id muss > 0 sein.", new { run_id });
+                return BBT_ToolResult.Error("VALIDATION_ERROR", "run_id muss > 0 sein.", new { run_id });
             }
 
             var payload = await _databaseService.GetRunTradesForStatisticsAsync(run_id);
@@ -56,13 +56,13 @@ namespace DalvaRia.Tools
             // reported as NOT_FOUND.
             if (payload == null)
             {
-                return SYSAFEN_ToolResult.Error("NOT_FOUND", $"Run {run_id} nicht gefunden oder keine Daten verfügbar.", new { run_id });
+                return BBT_ToolResult.Error("NOT_FOUND", $"Run {run_id} nicht gefunden oder keine Daten verfügbar.", new { run_id });
             }
 
             // Null arrays become empty lists and null dates become empty strings, so the
             // statistics service never receives null filter values. An empty list is described as
             // meaning "all" when its filter is enabled.
-            var settings = new SYSAFEN_RunSummarySettings
+            var settings = new BBT_RunSummarySettings
             {
                 UseSlippage = use_slippage,
                 UseFees = use_fees,
@@ -81,7 +81,7 @@ namespace DalvaRia.Tools
             // summary_json, so the result follows exactly the toggles and filters given here.
             var summary = _runStatisticsService.ComputeRunSummary(payload, settings);
 
-            return SYSAFEN_ToolResult.Ok(
+            return BBT_ToolResult.Ok(
                 tool: "run_summary",
                 runId: run_id,
                 warnings: null,

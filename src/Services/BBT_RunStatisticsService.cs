@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 
 namespace DalvaRia.Services
 {
-	public class SYSAFEN_RunSummarySettings
+	public class BBT_RunSummarySettings
 	{
 		public bool UseSlippage { get; set; } = true;
 		public bool UseFees { get; set; } = true;
@@ -25,20 +25,20 @@ namespace DalvaRia.Services
 		public double StartCapital { get; set; } = 10000;
 	}
 
-	public class SYSAFEN_RunStatisticsService
+	public class BBT_RunStatisticsService
 	{
 		/// <summary>
 		/// Order matters: filters run first, then PnL is recalculated, and every statistic after
 		/// that reads only the recalculated copies.
 		/// </summary>
-		public SYSAFEN_RunSummaryResult ComputeRunSummary(SYSAFEN_RunTradesPayload payload, SYSAFEN_RunSummarySettings settings)
+		public BBT_RunSummaryResult ComputeRunSummary(BBT_RunTradesPayload payload, BBT_RunSummarySettings settings)
 		{
 			if (payload == null)
 				throw new ArgumentNullException(nameof(payload));
 			if (settings == null)
 				throw new ArgumentNullException(nameof(settings));
 
-			var rawTrades = payload.Trades ?? new List<SYSAFEN_RunTradeInfo>();
+			var rawTrades = payload.Trades ?? new List<BBT_RunTradeInfo>();
 			int multiplier = payload.Multiplier;
 
 			var filteredTrades = ApplyFilters(rawTrades, settings);
@@ -62,7 +62,7 @@ namespace DalvaRia.Services
 			var groupCounts = ComputeGroupCounts(recalculatedTrades);
 			var legCounts = ComputeLegCounts(recalculatedTrades);
 
-			return new SYSAFEN_RunSummaryResult
+			return new BBT_RunSummaryResult
 			{
 				TotalPnL = totalPnL,
 				PremiumSold = premiumSold,
@@ -96,9 +96,9 @@ namespace DalvaRia.Services
 			return (int)Math.Floor(value + 0.5);
 		}
 
-		private static List<SYSAFEN_RunTradeInfo> ApplyFilters(List<SYSAFEN_RunTradeInfo> rawTrades, SYSAFEN_RunSummarySettings settings)
+		private static List<BBT_RunTradeInfo> ApplyFilters(List<BBT_RunTradeInfo> rawTrades, BBT_RunSummarySettings settings)
 		{
-			var filteredTrades = new List<SYSAFEN_RunTradeInfo>(rawTrades);
+			var filteredTrades = new List<BBT_RunTradeInfo>(rawTrades);
 
 			// A filter switched on with an empty selection is ignored, so it keeps every trade
 			// rather than none.
@@ -155,9 +155,9 @@ namespace DalvaRia.Services
 			return filteredTrades;
 		}
 
-		private static List<SYSAFEN_RunTradeInfo> RecalculatePnL(List<SYSAFEN_RunTradeInfo> trades, SYSAFEN_RunSummarySettings settings, int multiplier)
+		private static List<BBT_RunTradeInfo> RecalculatePnL(List<BBT_RunTradeInfo> trades, BBT_RunSummarySettings settings, int multiplier)
 		{
-			var result = new List<SYSAFEN_RunTradeInfo>(trades.Count);
+			var result = new List<BBT_RunTradeInfo>(trades.Count);
 
 			foreach (var t in trades)
 			{
@@ -263,7 +263,7 @@ namespace DalvaRia.Services
 			return result;
 		}
 
-		private static double RecalculatePremiumSold(List<SYSAFEN_RunTradeInfo> trades, int multiplier)
+		private static double RecalculatePremiumSold(List<BBT_RunTradeInfo> trades, int multiplier)
 		{
 			double premiumSold = 0;
 			foreach (var t in trades)
@@ -286,9 +286,9 @@ namespace DalvaRia.Services
 			return premiumSold;
 		}
 
-		private static List<SYSAFEN_RunDailyAggregation> AggregateTradesByDay(List<SYSAFEN_RunTradeInfo> trades)
+		private static List<BBT_RunDailyAggregation> AggregateTradesByDay(List<BBT_RunTradeInfo> trades)
 		{
-			var byDay = new Dictionary<string, SYSAFEN_RunDailyAggregation>(StringComparer.Ordinal);
+			var byDay = new Dictionary<string, BBT_RunDailyAggregation>(StringComparer.Ordinal);
 
 			foreach (var trade in trades)
 			{
@@ -299,7 +299,7 @@ namespace DalvaRia.Services
 
 				if (!byDay.TryGetValue(date, out var agg))
 				{
-					agg = new SYSAFEN_RunDailyAggregation { Date = date, Pnl = 0, TradeCount = 0, Fees = 0 };
+					agg = new BBT_RunDailyAggregation { Date = date, Pnl = 0, TradeCount = 0, Fees = 0 };
 					byDay[date] = agg;
 				}
 
@@ -312,7 +312,7 @@ namespace DalvaRia.Services
 			return list;
 		}
 
-		private static double AnnualizeReturnPercent(double returnPercent, List<SYSAFEN_RunDailyAggregation> dailyData)
+		private static double AnnualizeReturnPercent(double returnPercent, List<BBT_RunDailyAggregation> dailyData)
 		{
 			if (dailyData.Count <= 0) return returnPercent;
 
@@ -338,7 +338,7 @@ namespace DalvaRia.Services
 		}
 
 		private static (int MaxDrawdown, double MaxDrawdownPctStart, double MaxDrawdownPctPeak, double MaxDrawdownAbsPeak, string? MaxDrawdownDate, int? DaysToRecover)
-			ComputeDrawdowns(double initialCapital, List<SYSAFEN_RunDailyAggregation> dailyData)
+			ComputeDrawdowns(double initialCapital, List<BBT_RunDailyAggregation> dailyData)
 		{
 			// Server parity with client formulas:
 			// absDrawdown: cumulative pnl drawdown (negative number; 0 if none)
@@ -440,7 +440,7 @@ namespace DalvaRia.Services
 			return (absDrawdown, maxDrawdownPctStart, maxDrawdownPctPeak, maxDrawdownAbsPeak, maxDrawdownDate, daysToRecover);
 		}
 
-		private static double ComputeSharpeRatio(List<SYSAFEN_RunDailyAggregation> dailyData)
+		private static double ComputeSharpeRatio(List<BBT_RunDailyAggregation> dailyData)
 		{
 			// At least two days are needed for a spread; equal daily PnL gives zero deviation and
 			// a ratio of 0.
@@ -465,7 +465,7 @@ namespace DalvaRia.Services
 			return 0;
 		}
 
-		private static (int Total, int LossCount, int WinCount, double WinRate) ComputeGroupCounts(List<SYSAFEN_RunTradeInfo> trades)
+		private static (int Total, int LossCount, int WinCount, double WinRate) ComputeGroupCounts(List<BBT_RunTradeInfo> trades)
 		{
 			var groupPnLMap = new Dictionary<string, int>(StringComparer.Ordinal);
 			var groupSet = new HashSet<string>(StringComparer.Ordinal);
@@ -496,7 +496,7 @@ namespace DalvaRia.Services
 			return (total, lossCount, winCount, winRate);
 		}
 
-		private static (int Total, int LossCount, int WinCount, double WinRate) ComputeLegCounts(List<SYSAFEN_RunTradeInfo> trades)
+		private static (int Total, int LossCount, int WinCount, double WinRate) ComputeLegCounts(List<BBT_RunTradeInfo> trades)
 		{
 			var legSet = new HashSet<string>(StringComparer.Ordinal);
 			int lossCount = 0;
@@ -534,7 +534,7 @@ namespace DalvaRia.Services
 			return (totalLegs, lossCount, winCount, winRate);
 		}
 
-		private static string GetOpenDateFromTrade(SYSAFEN_RunTradeInfo trade)
+		private static string GetOpenDateFromTrade(BBT_RunTradeInfo trade)
 		{
 			if (trade.OpenTs.HasValue)
 			{
@@ -559,9 +559,9 @@ namespace DalvaRia.Services
 				out resultUtc);
 		}
 
-		private static SYSAFEN_RunTradeInfo CloneTrade(SYSAFEN_RunTradeInfo trade)
+		private static BBT_RunTradeInfo CloneTrade(BBT_RunTradeInfo trade)
 		{
-			return new SYSAFEN_RunTradeInfo
+			return new BBT_RunTradeInfo
 			{
 				Id = trade.Id,
 				LegRunId = trade.LegRunId,
