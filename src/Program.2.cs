@@ -955,6 +955,11 @@ namespace DalvaRia
                 var db = sp.GetRequiredService<Services.BBT_DatabaseService>();
                 return new Tools.BBT_IndicatorValueTools(db, dataDbConnectionString, dataDbSchemaName);
             });
+            builder.Services.AddSingleton<Tools.BBT_EventTools>(sp =>
+            {
+                var db = sp.GetRequiredService<Services.BBT_DatabaseService>();
+                return new Tools.BBT_EventTools(db, dataDbConnectionString, dataDbSchemaName);
+            });
             builder.Services.Configure<Specs.Validation.BBT_PreflightEnterpriseOptions>(
                 builder.Configuration.GetSection("BBT_PreflightEnterprise"));
             builder.Services.AddSingleton<Specs.BBT_StrategySpecParser>();
@@ -965,7 +970,19 @@ namespace DalvaRia
             var mbuild = builder.Services.AddMcpServer()
                 .WithStdioServerTransport();
 
-            mbuild.WithToolsFromAssembly();
+            // The SDK builds tool classes per call and ignores factory registrations, so the two
+            // classes that need the Data-DB settings are served from their registered instances.
+            var instanceToolTypes = new[] { typeof(Tools.BBT_IndicatorValueTools), typeof(Tools.BBT_EventTools) };
+            mbuild.WithTools(typeof(Program).Assembly.GetTypes().Where(t =>
+                t.IsDefined(typeof(McpServerToolTypeAttribute), false) && !instanceToolTypes.Contains(t)));
+            foreach (var toolType in instanceToolTypes)
+            {
+                foreach (var method in toolType.GetMethods().Where(m => m.IsDefined(typeof(McpServerToolAttribute), false)))
+                {
+                    builder.Services.AddSingleton(sp => McpServerTool.Create(method, sp.GetRequiredService(toolType),
+                        new McpServerToolCreateOptions { Services = sp }));
+                }
+            }
 
             var app = builder.Build();
 

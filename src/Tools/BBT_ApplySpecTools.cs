@@ -45,7 +45,7 @@ Return ist JSON-only mit ok + id_map + created/updated counts + warnings.")]
             [Description("Strategy Spec JSON (version 1) als JSON-Objekt oder als JSON-String.")]
             JsonElement spec_json,
             [Description("Optional: server-trusted context (Multi-User policy gates, apply intent, etc.). In HTTP mode the server overwrites critical fields from headers.")]
-            JsonElement context_json = default)
+            JsonElement? context_json = null)
         {
             // A JSON string is taken as its text content, and an object or array as raw JSON. Any
             // other kind yields "", which is rejected below.
@@ -59,7 +59,7 @@ Return ist JSON-only mit ok + id_map + created/updated counts + warnings.")]
                     null);
             }
 
-            var contextText = NormalizeSpecJson(context_json);
+            var contextText = NormalizeSpecJson(context_json.GetValueOrDefault());
             var ctx = BBT_ApplyContext.TryParse(contextText);
             // Defaults are injected before parsing, so the parser already sees apply_mode,
             // enterprise_policy, backtest dates and a generated key.
