@@ -137,6 +137,23 @@ public sealed class BBT_DslIntradayBucketStatExpression : BBT_DslExpression
 /// <summary>Which option an option_quote reads; the concrete selector types come from the JSON.</summary>
 public abstract class BBT_DslOptionSelector
 {
+    /// <summary>"P" or "C" (JSON option_type).</summary>
+    public string OptionType { get; init; } = "";
+
+    /// <summary>Days to expiration, >= 0 (JSON dte, default 0).</summary>
+    public int Dte { get; init; }
+}
+
+/// <summary>selector {type:'delta', option_type, delta, dte}: the option whose |delta| is closest to Delta.</summary>
+public sealed class BBT_DslOptionDeltaSelector : BBT_DslOptionSelector
+{
+    public decimal Delta { get; init; }
+}
+
+/// <summary>selector {type:'strike', option_type, strike, dte}: the option with this strike.</summary>
+public sealed class BBT_DslOptionStrikeSelector : BBT_DslOptionSelector
+{
+    public decimal Strike { get; init; }
 }
 
 public enum BBT_DslOptionQuoteField

@@ -41,6 +41,7 @@ public sealed class BBT_DslSpec
     public List<BBT_DslDebugOutput>? DebugOutputs { get; init; }
     public BBT_DslExpression Expression { get; init; } = null!;
 
+    /// <summary>Parses the stored wrapper {"dslSpec":{…}}, a {"dsl_spec":{…}} wrapper or the bare spec; throws on JSON that does not fit.</summary>
     public static BBT_DslSpec ParseFromConfigJson(string configJson)
-        => throw new NotImplementedException("DSL: parser and expression tree");
+        => BBT_DslParser.ParseSpec(configJson);
 }
