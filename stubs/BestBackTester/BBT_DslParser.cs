@@ -294,7 +294,7 @@ internal static class BBT_DslParser
         var oPath = path + ".offset";
         int? minutes = offset.TryGetProperty("minutes", out _) ? PositiveInt(offset, "minutes", oPath) : null;
         int? sessions = offset.TryGetProperty("sessions", out _) ? PositiveInt(offset, "sessions", oPath) : null;
-        if (minutes is null == sessions is null)
+        if ((minutes is null) == (sessions is null))
         {
             throw new FormatException(oPath + " braucht genau eines von minutes oder sessions (int>0).");
         }
