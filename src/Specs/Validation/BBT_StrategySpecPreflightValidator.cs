@@ -159,7 +159,7 @@ public class BBT_StrategySpecPreflightValidator
         if (criterion != null && criterion.StartsWith("Leg to Leg", StringComparison.Ordinal) && string.IsNullOrWhiteSpace(leg.DependLegKey))
         {
             f.Error("SPEC_LEG_DEPEND_LEG_KEY_MISSING",
-                $"'Leg to Leg' Kriterien benötigen depend_leg_key (Key des Referenz-Legs).", $"{path}.depend_leg_key",
+                "'Leg to Leg' Kriterien benötigen depend_leg_key (Key des Referenz-Legs).", $"{path}.depend_leg_key",
                 new { criterion_name = criterion });
         }
         if (!string.IsNullOrWhiteSpace(leg.DependLegKey) && !legKeys.Contains(leg.DependLegKey))
