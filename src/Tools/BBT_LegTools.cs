@@ -19,6 +19,9 @@ public class BBT_LegTools
         _db = db;
     }
 
+    /// <summary>Set by the strategy spec apply: create_leg then writes no row (id 0) and only returns the values it would store.</summary>
+    internal bool BuildOnly { get; init; }
+
     [McpServerTool(Name = "create_leg")]
     [Description("""
         Erstellt ein Leg (einzelne Options-Position) in einer LegGroup.
@@ -177,7 +180,7 @@ public class BBT_LegTools
         
         // The returned ID is the new leg's key. Callers pass it as depend_leg_id when they build
         // dependent legs, so a short leg must be created before its protective leg.
-        long id = await _db.CreateLegAsync(group_id, execution_type, option_type, criterion_name, adjustedValue1, adjustedValue2, highest_in_range, depend_leg_id, stop_loss_pct, take_profit_pct, stop_loss_use_high, slippage);
+        long id = BuildOnly ? 0 : await _db.CreateLegAsync(group_id, execution_type, option_type, criterion_name, adjustedValue1, adjustedValue2, highest_in_range, depend_leg_id, stop_loss_pct, take_profit_pct, stop_loss_use_high, slippage);
         
         string optionTypeName = option_type == "P" ? "Put" : "Call";
         // This is true only if a flip actually happened. A put Delta of 0.10 reports true, while

@@ -18,6 +18,29 @@ public class BBT_TriggerTools
         _db = db;
     }
 
+    /// <summary>
+    /// Set by the strategy spec apply: the create tools then write no row and keep the row they
+    /// would write in <see cref="BuiltRow"/>; the id in their result is 0.
+    /// </summary>
+    internal bool BuildOnly { get; init; }
+
+    /// <summary>type, indicator_type (null for a trigger) and config_json or trigger_json of the last row built.</summary>
+    internal (string Type, string? IndicatorType, string Json) BuiltRow { get; private set; }
+
+    private async Task<long> CreateIndicatorRowAsync(long strategyId, string name, string type, string indicatorType, int accuracyMs, string configJson)
+    {
+        if (!BuildOnly) return await _db.CreateIndicatorAsync(strategyId, name, type, indicatorType, accuracyMs, configJson);
+        BuiltRow = (type, indicatorType, configJson);
+        return 0;
+    }
+
+    private async Task<long> CreateTriggerRowAsync(long indicatorId, string name, string triggerType, string triggerJson)
+    {
+        if (!BuildOnly) return await _db.CreateTriggerAsync(indicatorId, name, triggerType, triggerJson);
+        BuiltRow = (triggerType, null, triggerJson);
+        return 0;
+    }
+
     [McpServerTool(Name = "create_data_indicator"), Description("Erstellt einen Data-Indikator für bedingte Strategien.\n\n⚠️ KERNREGEL: JEDER Indikator MUSS mindestens einen Trigger haben!\nEin Indikator ohne Trigger generiert keine Timestamps und funktioniert nicht.\n\nWICHTIG (ENTERPRISE-REGEL):\n- create_data_indicator ist eine WERTQUELLE (Marktdaten). Verwende es NICHT nur, um einen Zeittrigger zu haben.\n- Wenn du nur tägliche Uhrzeiten brauchst (z.B. täglich 13:28): setze create_weekday_trigger DIREKT auf einen existierenden Indikator (DSL/Data).\n- Wenn wirklich kein Indikator existiert/gewünscht ist: erstelle einen Indikator als Schedule-Host und setze den Zeit-Trigger darauf.\n- Bedingungen gehören DIREKT auf den Indikator, der die Bedingung repräsentiert (z.B. DSL-Indikator für OvernightGap>20).\n\nWORKFLOW für 'Entry nur wenn SPX > EMA20':\n1. create_data_indicator(strategy_id, 'SPX Price', 'SPX_MINUTE') → Haupt-Indikator (ID z.B. 10)\n2. create_data_indicator(strategy_id, 'EMA20', 'SPX_EMA', ema_field='ema_20') → Vergleichs-Indikator (ID z.B. 11)\n3. create_condition_trigger(indicator_id: 11, dependent_indicator_id: 10, condition: 'LessThan')\n   → Trigger auf EMA (11), vergleicht mit SPX (10). 'EMA < SPX' = 'SPX > EMA'!\n4. create_weekday_trigger(indicator_id: 10, fire_type: 3) → Zeit-Trigger auf SPX\n\nDATENQUELLEN:\n- 'SPX_MINUTE': Wertquelle (nur wenn SPX-Werte wirklich gebraucht werden)\n- 'SPX_EMA' + ema_field: Wertquelle (ema_5, ema_20, ema_40)\n- 'SPX_SMA' + sma_field: Wertquelle (sma_5, sma_20, sma_40)\n\nENTERPRISE: Zeittrigger niemals auf einen extra Indikator nur als Zeitträger setzen, wenn bereits ein DSL/Data Indikator existiert.\nSetze den Weekday-Trigger dann DIREKT auf den existierenden Indikator.")]
     public async Task<string> CreateDataIndicator(
         [Description("ID der Strategie")] long strategy_id,
@@ -71,7 +94,7 @@ public class BBT_TriggerTools
 
         var configJson = JsonSerializer.Serialize(config);
 
-        var id = await _db.CreateIndicatorAsync(strategy_id, name, "BBT_DataIndicator", "DataIndicator", accuracy_ms, configJson);
+        var id = await CreateIndicatorRowAsync(strategy_id, name, "BBT_DataIndicator", "DataIndicator", accuracy_ms, configJson);
 
         var isMainIndicator = data_source.ToUpper() == "SPX_MINUTE";
 
@@ -153,7 +176,7 @@ public class BBT_TriggerTools
                 new { unknown_sources = hardValidation.unknownSources, unknown_fields = hardValidation.unknownFields });
         }
 
-        var id = await _db.CreateIndicatorAsync(strategy_id, name, "BBT_DslIndicator", "DslIndicator", accuracy_ms, configJson);
+        var id = await CreateIndicatorRowAsync(strategy_id, name, "BBT_DslIndicator", "DslIndicator", accuracy_ms, configJson);
         var warnings = CollectDslWarnings(parsedSpec.Expression);
 
         return BBT_ToolResult.Ok(
@@ -1302,7 +1325,7 @@ public class BBT_TriggerTools
 
         var triggerJson = JsonSerializer.Serialize(triggerObj);
 
-        var id = await _db.CreateTriggerAsync(indicator_id, name, "BBT_UniversalTrigger", triggerJson);
+        var id = await CreateTriggerRowAsync(indicator_id, name, "BBT_UniversalTrigger", triggerJson);
 
         var days = DecodeWeekdayBitmask(weekday_bitmask);
         var fireTypeStr = fire_type switch { 1 => "MUST", 2 => "NOT", 3 => "CAN", _ => "?" };
@@ -1410,7 +1433,7 @@ public class BBT_TriggerTools
 
         var triggerJson = JsonSerializer.Serialize(triggerObj);
 
-        var id = await _db.CreateTriggerAsync(indicator_id, name, "BBT_UniversalTrigger", triggerJson);
+        var id = await CreateTriggerRowAsync(indicator_id, name, "BBT_UniversalTrigger", triggerJson);
 
         var fireTypeStr = fire_type switch { 1 => "MUST", 2 => "NOT", 3 => "CAN", _ => "?" };
 
@@ -1513,7 +1536,7 @@ public class BBT_TriggerTools
 
         var triggerJson = JsonSerializer.Serialize(triggerObj);
 
-        var id = await _db.CreateTriggerAsync(indicator_id, name, "BBT_UniversalTrigger", triggerJson);
+        var id = await CreateTriggerRowAsync(indicator_id, name, "BBT_UniversalTrigger", triggerJson);
 
         var fireTypeStr = fire_type switch { 1 => "MUST", 2 => "NOT", 3 => "CAN", _ => "?" };
 
@@ -1610,7 +1633,7 @@ public class BBT_TriggerTools
             mainTriggerJson
         });
 
-        var id = await _db.CreateTriggerAsync(indicator_id, name, "BBT_UniversalTrigger", triggerJson);
+        var id = await CreateTriggerRowAsync(indicator_id, name, "BBT_UniversalTrigger", triggerJson);
 
         var fireTypeStr = fire_type switch { 1 => "MUST", 2 => "NOT", 3 => "CAN", _ => "?" };
 
@@ -1767,7 +1790,7 @@ public class BBT_TriggerTools
             mainTriggerJson = JsonSerializer.Serialize(mainTriggerObj)
         });
 
-        var id = await _db.CreateTriggerAsync(indicator_id, name, "BBT_UniversalTrigger", triggerJson);
+        var id = await CreateTriggerRowAsync(indicator_id, name, "BBT_UniversalTrigger", triggerJson);
 
         return BBT_ToolResult.Ok(
             entityType: "trigger",
@@ -1869,7 +1892,7 @@ public class BBT_TriggerTools
             dependentIndicatorId = dependent_indicator_id
         });
 
-        var id = await _db.CreateTriggerAsync(indicator_id, name, "BBT_UniversalTrigger", triggerJson);
+        var id = await CreateTriggerRowAsync(indicator_id, name, "BBT_UniversalTrigger", triggerJson);
 
         var fireTypeStr = fire_type switch { 1 => "MUST (Bedingung muss erfüllt sein)", 2 => "NOT (Bedingung darf nicht erfüllt sein)", 3 => "CAN (optional)", _ => "?" };
         var compareText = compare_to_value
