@@ -61,6 +61,7 @@ CREATE TABLE IF NOT EXISTS option_quote (
     expiration DATE NOT NULL,
     option_type CHAR(1) NOT NULL,
     strike DECIMAL(18,6) NOT NULL,
+    delta DECIMAL(18,6) NULL,
     bid DECIMAL(18,6) NULL,
     ask DECIMAL(18,6) NULL,
     PRIMARY KEY (ts, expiration, option_type, strike)

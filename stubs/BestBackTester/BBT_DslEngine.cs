@@ -374,27 +374,31 @@ public static class BBT_DslEngine
 
         private decimal?[] OptionQuote(BBT_DslOptionQuoteExpression oq)
         {
-            if (oq.Selector is not BBT_DslOptionStrikeOffsetSelector sel)
-                throw new NotSupportedException("DSL: option_quote selector " + oq.Selector?.GetType().Name + " wird nicht unterstützt.");
-
-            var quotes = new Dictionary<DateTime, List<(decimal Strike, decimal? Bid, decimal? Ask)>>();
+            var sel = oq.Selector;
+            var quotes = new Dictionary<DateTime, List<(decimal Strike, decimal? Delta, decimal? Bid, decimal? Ask)>>();
             foreach (var row in Query(
-                         "SELECT ts, strike, bid, ask FROM option_quote WHERE option_type = @type AND ts >= @from AND ts < @to " +
+                         "SELECT ts, strike, delta, bid, ask FROM option_quote WHERE option_type = @type AND ts >= @from AND ts < @to " +
                          "AND DATEDIFF(expiration, DATE(ts)) = @dte ORDER BY ts, strike",
                          ("@type", sel.OptionType.Trim().ToUpperInvariant()), ("@from", Day(_ctx.StartDate)),
                          ("@to", Day(_ctx.EndDate.AddDays(1))), ("@dte", sel.Dte)))
             {
                 var ts = (DateTime)row[0]!;
                 if (!quotes.TryGetValue(ts, out var list)) quotes[ts] = list = new();
-                list.Add((Dec(row[1])!.Value, Dec(row[2]), Dec(row[3])));
+                list.Add((Dec(row[1])!.Value, Dec(row[2]), Dec(row[3]), Dec(row[4])));
             }
 
-            var spx = _minute["value"];
+            // strike: the strike nearest to Strike; delta: the |delta| nearest to Delta.
+            Func<(decimal Strike, decimal? Delta, decimal? Bid, decimal? Ask), decimal> distance = sel switch
+            {
+                BBT_DslOptionStrikeSelector s => q => Math.Abs(q.Strike - s.Strike),
+                BBT_DslOptionDeltaSelector d => q => q.Delta is decimal delta ? Math.Abs(Math.Abs(delta) - d.Delta) : decimal.MaxValue,
+                _ => throw new NotSupportedException("DSL: option_quote selector " + sel?.GetType().Name + " wird nicht unterstützt.")
+            };
+
             var minute = Map(i =>
             {
-                if (spx[i] is not decimal v || !quotes.TryGetValue(_ts[i], out var list)) return null;
-                var target = v + sel.StrikeOffset;
-                var q = list.MinBy(q => Math.Abs(q.Strike - target));
+                if (!quotes.TryGetValue(_ts[i], out var list)) return null;
+                var q = list.MinBy(distance);
                 return oq.Field switch
                 {
                     BBT_DslOptionQuoteField.Bid => q.Bid,

@@ -156,15 +156,6 @@ public sealed class BBT_DslOptionStrikeSelector : BBT_DslOptionSelector
     public decimal Strike { get; init; }
 }
 
-/// <summary>The option (C or P) expiring Dte calendar days after the session date whose strike is
-/// nearest to the SPX minute value plus StrikeOffset points.</summary>
-public sealed class BBT_DslOptionStrikeOffsetSelector : BBT_DslOptionSelector
-{
-    public string OptionType { get; init; } = "";
-    public int Dte { get; init; }
-    public decimal StrikeOffset { get; init; }
-}
-
 public enum BBT_DslOptionQuoteField
 {
     Bid,

@@ -136,23 +136,19 @@ public class DslEngineTests
     }
 
     [Fact]
-    public async Task OptionQuoteTakesTheNearestStrike()
+    public async Task OptionQuoteTakesTheNearestStrikeOrDelta()
     {
-        BBT_DslExpression Quote(decimal offset, BBT_DslOptionQuoteField field, BBT_DslGranularity granularity) => new BBT_DslOptionQuoteExpression
-        {
-            Selector = new BBT_DslOptionStrikeOffsetSelector { OptionType = "P", Dte = 0, StrikeOffset = offset },
-            Field = field,
-            Granularity = granularity
-        };
+        BBT_DslExpression Quote(BBT_DslOptionSelector selector, BBT_DslOptionQuoteField field, BBT_DslGranularity granularity) =>
+            new BBT_DslOptionQuoteExpression { Selector = selector, Field = field, Granularity = granularity };
         var r = await Compute(
-            ("atm", Quote(0, BBT_DslOptionQuoteField.Mid, BBT_DslGranularity.MINUTE)),
-            ("otm", Quote(-3, BBT_DslOptionQuoteField.Bid, BBT_DslGranularity.MINUTE)),
-            ("day", Quote(0, BBT_DslOptionQuoteField.Ask, BBT_DslGranularity.DAY)));
+            ("strike", Quote(new BBT_DslOptionStrikeSelector { OptionType = "P", Strike = 104 }, BBT_DslOptionQuoteField.Mid, BBT_DslGranularity.MINUTE)),
+            ("delta", Quote(new BBT_DslOptionDeltaSelector { OptionType = "P", Delta = 0.2m }, BBT_DslOptionQuoteField.Bid, BBT_DslGranularity.MINUTE)),
+            ("day", Quote(new BBT_DslOptionStrikeSelector { OptionType = "P", Strike = 105 }, BBT_DslOptionQuoteField.Ask, BBT_DslGranularity.DAY)));
 
-        Assert.Equal(3.2m, r["atm"][T(5, 31)]);   // SPX 103: strike 105 is nearer than 100; the call and the 1-DTE put are not taken
-        Assert.Equal(1.0m, r["otm"][T(5, 31)]);   // 103-3 = 100
-        Assert.Null(r["atm"][T(4, 31)]);
-        Assert.Equal(2.2m, r["day"][T(5, 30)]);   // the quote of Tue 09:32 (SPX 106 -> 105)
+        Assert.Equal(3.2m, r["strike"][T(5, 31)]);   // 105 is nearer to 104 than 100; the call and the 1-DTE put are not taken
+        Assert.Equal(1.0m, r["delta"][T(5, 31)]);    // |-0.15| is nearer to 0.2 than |-0.45|
+        Assert.Null(r["strike"][T(4, 31)]);
+        Assert.Equal(2.2m, r["day"][T(5, 30)]);      // the quote of Tue 09:32
     }
 
     [Fact]
@@ -358,8 +354,8 @@ INSERT IGNORE INTO index_data_eod (trade_date, open, close) VALUES
 ('2024-03-04', 99, 100.5), ('2024-03-05', 101, 106.5), ('2024-03-06', 103, 108.5);
 DELETE FROM events WHERE event_typ_id = 9604;
 INSERT INTO events (event_typ_id, event_date) VALUES (9604, '2024-03-05');
-INSERT IGNORE INTO option_quote (ts, expiration, option_type, strike, bid, ask) VALUES
-('2024-03-05 09:31', '2024-03-05', 'P', 100, 1.0, 1.2), ('2024-03-05 09:31', '2024-03-05', 'P', 105, 3.0, 3.4),
-('2024-03-05 09:31', '2024-03-05', 'C', 103, 9, 9), ('2024-03-05 09:31', '2024-03-06', 'P', 103, 7, 7),
-('2024-03-05 09:32', '2024-03-05', 'P', 100, 0.5, 0.7), ('2024-03-05 09:32', '2024-03-05', 'P', 105, 2.0, 2.2);");
+INSERT IGNORE INTO option_quote (ts, expiration, option_type, strike, delta, bid, ask) VALUES
+('2024-03-05 09:31', '2024-03-05', 'P', 100, -0.15, 1.0, 1.2), ('2024-03-05 09:31', '2024-03-05', 'P', 105, -0.45, 3.0, 3.4),
+('2024-03-05 09:31', '2024-03-05', 'C', 103, 0.2, 9, 9), ('2024-03-05 09:31', '2024-03-06', 'P', 103, -0.2, 7, 7),
+('2024-03-05 09:32', '2024-03-05', 'P', 100, -0.1, 0.5, 0.7), ('2024-03-05 09:32', '2024-03-05', 'P', 105, -0.4, 2.0, 2.2);");
 }
