@@ -216,13 +216,14 @@ VALUES (@r, @g, @g + 100, @ts, @open, @cm, @exit, 3, 0.1, @q, 'sell', 0, 'leg')"
         long a = await StrategyAsync("Queue A " + _tag);
         long b = await StrategyAsync("Queue B " + _tag);
         long runningRun = await RunAsync(b, "running", "2024-04-01 09:00:00");
-        // A priority nobody else uses, so the positions are those of these jobs alone.
+        // A priority nobody else uses; positions are compared with the first job's, since jobs of
+        // other runs may stand ahead in the shared queue.
         int prio = 1_900_000_000 + Random.Shared.Next(1_000_000);
 
         var first = await _f.CallAsync("enqueue_strategy_run", new { strategy_id = a, user_id = 7, priority = prio }, AllowRun);
         Assert.True(first.GetProperty("ok").GetBoolean(), first.ToString());
         long job = first.GetProperty("jobId").GetInt64();
-        Assert.Equal(1, first.GetProperty("position").GetInt32());
+        int position = first.GetProperty("position").GetInt32();
         Assert.Equal(_f.UserSchema, await ServerFixture.ScalarAsync(AuthConnection,
             "SELECT schema_name FROM job_queue WHERE id=@id AND user_id=7 AND strategy_id=@s AND status='queued'", ("@id", job), ("@s", a)));
 
@@ -234,14 +235,14 @@ VALUES (@r, @g, @g + 100, @ts, @open, @cm, @exit, 3, 0.1, @q, 'sell', 0, 'leg')"
         // Another user, and the jobs without user: each its own open job; then the null-user duplicate.
         var otherUser = await _f.CallAsync("enqueue_strategy_run", new { strategy_id = a, user_id = 8, priority = prio }, AllowRun);
         Assert.True(otherUser.GetProperty("ok").GetBoolean());
-        Assert.Equal(2, otherUser.GetProperty("position").GetInt32());
+        Assert.Equal(position + 1, otherUser.GetProperty("position").GetInt32());
         Assert.True((await _f.CallAsync("enqueue_strategy_run", new { strategy_id = a, priority = prio }, AllowRun)).GetProperty("ok").GetBoolean());
         Assert.False((await _f.CallAsync("enqueue_strategy_run", new { strategy_id = a }, AllowRun)).GetProperty("ok").GetBoolean());
 
         // Higher priority goes first; the strategy's running run is reported.
         var urgent = await _f.CallAsync("enqueue_strategy_run", new { strategy_id = b, user_id = 7, priority = prio + 1 }, AllowRun);
         Assert.True(urgent.GetProperty("ok").GetBoolean());
-        Assert.Equal(1, urgent.GetProperty("position").GetInt32());
+        Assert.Equal(position, urgent.GetProperty("position").GetInt32());
         Assert.Equal(runningRun, urgent.GetProperty("runningRunId").GetInt64());
 
         // A job the worker has finished no longer blocks; a running one does, without a position.

@@ -70,6 +70,9 @@ public sealed class ServerFixture : IAsyncLifetime
         var env = ServerEnvironment(extraEnv);
         env["BBT_MCP_PORT"] = port.ToString();
         var process = StartProgram(env);
+        // The console logger writes to stdout; keep the pipe drained so the server never blocks.
+        process.OutputDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
         var client = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}"), Timeout = TimeSpan.FromSeconds(120) };
         for (int i = 0; i < 300; i++)
         {
