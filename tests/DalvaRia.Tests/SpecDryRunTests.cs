@@ -135,6 +135,8 @@ public class SpecDryRunTests
         var cases = new (string Code, Action<JsonObject> Break)[]
         {
             ("SPEC_MISSING_REQUIRED_FIELD", s => At(s, "legs", 0).Remove("option_type")),
+            ("SPEC_MISSING_REQUIRED_FIELD", s => s["strategy"]!.AsObject().Remove("name")),
+            ("SPEC_DUPLICATE_KEY", s => Arr(s, "legs").Add(At(s, "legs", 0).DeepClone())),
             ("SPEC_INVALID_FIELD_TYPE", s => Arr(s, "indicators")[1] = JsonNode.Parse("""{"key":"ema20","kind":"dsl","name":"E","dsl_json":5}""")),
             ("SPEC_INVALID_ENUM", s => At(s, "legs", 0)["execution_type"] = "sell"),
             ("SPEC_UNKNOWN_REFERENCE", s => At(s, "triggers", 1)["dependent_indicator_key"] = "nope"),

@@ -44,6 +44,23 @@ public class BBT_StrategySpecPreflightValidator
                 new { received = RawText(spec.RootRaw, "apply_mode"), allowed = ApplyModes });
         }
 
+        if (!HasText(spec.Strategy, "name"))
+        {
+            f.Error("SPEC_MISSING_REQUIRED_FIELD", "Pflichtfeld 'name' fehlt.", "strategy.name", new { key = spec.Strategy.Key, field = "name" });
+        }
+
+        // Keys name the entities and their references, so each key stands once per collection.
+        foreach (var (collection, entities) in new (string, IEnumerable<BBT_SpecEntity>)[]
+                     { ("leg_groups", spec.LegGroups), ("legs", spec.Legs), ("indicators", spec.Indicators), ("triggers", spec.Triggers) })
+        {
+            foreach (var repeat in entities.Where(e => !string.IsNullOrWhiteSpace(e.Key))
+                         .GroupBy(e => e.Key!, StringComparer.Ordinal).SelectMany(g => g.Skip(1)))
+            {
+                f.Error("SPEC_DUPLICATE_KEY", $"Key '{repeat.Key}' kommt in {collection}[] mehrfach vor; Keys müssen je Collection eindeutig sein.",
+                    $"{collection}[{repeat.Index}].key", new { key = repeat.Key, collection });
+            }
+        }
+
         var groupKeys = KeySet(spec.LegGroups);
         var legKeys = KeySet(spec.Legs);
         var indicatorKeys = KeySet(spec.Indicators);
