@@ -340,6 +340,27 @@ namespace DalvaRia
                     LogToStderr($"[{requestId}] Tool-Aufruf: {request.Name}");
                     LogToolBodySummaryToConsole(requestId, request.Name, requestedSchema: resolvedSchema, rawBody: body);
 
+                    // Local MCP audit of both branches (always-on by default; can be disabled via BBT_MCP_AUDIT_ENABLED=0)
+                    async Task AuditAsync(Dictionary<string, JsonElement> auditArgs, string resultText)
+                    {
+                        if (builder.Configuration["BBT_MCP_AUDIT_ENABLED"] == "0") return;
+                        try
+                        {
+                            var audit = sp.GetRequiredService<Services.BBT_McpAuditService>();
+                            await audit.TryWriteAsync(
+                                requestId: requestId,
+                                userId: userIdHeader,
+                                schema: resolvedSchema?.Trim(),
+                                toolName: request.Name,
+                                args: auditArgs,
+                                resultText: resultText);
+                        }
+                        catch
+                        {
+                            // swallow: audit must never break tool execution
+                        }
+                    }
+
                     if (!string.IsNullOrWhiteSpace(resolvedSchema))
                     {
                         var schema = resolvedSchema.Trim();
@@ -413,6 +434,7 @@ namespace DalvaRia
 
                         var resultCustom = await BBT_ToolDispatcher.ExecuteToolAsync(provider, request.Name, argsCustomAugmented);
                         LogToolFailureToConsole(requestId, request.Name, requestedSchema: schema, resultText: resultCustom);
+                        await AuditAsync(argsCustomAugmented, resultCustom);
 
                         await ctx.Response.WriteAsJsonAsync(new
                         {
@@ -439,22 +461,7 @@ namespace DalvaRia
                     var result = await BBT_ToolDispatcher.ExecuteToolAsync(sp, request.Name, argsAugmented);
                     LogToolFailureToConsole(requestId, request.Name, requestedSchema: null, resultText: result);
 
-                    // Local MCP audit (always-on by default; can be disabled via BBT_MCP_AUDIT_ENABLED=0)
-                    try
-                    {
-                        var audit = sp.GetRequiredService<Services.BBT_McpAuditService>();
-                        await audit.TryWriteAsync(
-                            requestId: requestId,
-                            userId: userIdHeader,
-                            schema: resolvedSchema,
-                            toolName: request.Name,
-                            args: argsAugmented,
-                            resultText: result);
-                    }
-                    catch
-                    {
-                        // swallow: audit must never break tool execution
-                    }
+                    await AuditAsync(argsAugmented, result);
 
                     await ctx.Response.WriteAsJsonAsync(new
                     {

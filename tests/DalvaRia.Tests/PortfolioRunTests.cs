@@ -292,19 +292,23 @@ VALUES (@r, @g, @g + 100, @ts, @open, @cm, @exit, 3, 0.1, @q, 'sell', 0, 'leg')"
     }
 
     [Fact]
-    public async Task DefaultSchemaCallLeavesAuditRow()
+    public async Task CallsLeaveAuditRows()
     {
         var (status, body) = await _f.PostToolAsync("list_portfolios", new { limit = 1 });
         Assert.Equal(HttpStatusCode.OK, status);
-        string requestId = body.GetProperty("requestId").GetString()!;
+        var (scopedStatus, scoped) = await _f.PostToolAsync("list_portfolios", new { limit = 1 }, ("X-BBT-UserId", _f.UserId.ToString()));
+        Assert.Equal(HttpStatusCode.OK, scopedStatus);
+        string requestId = body.GetProperty("requestId").GetString()!, scopedRequestId = scoped.GetProperty("requestId").GetString()!;
         try
         {
             Assert.Equal("list_portfolios", await ServerFixture.ScalarAsync(AuthConnection,
                 "SELECT tool_name FROM mcp_audit_log WHERE request_id=@r AND ok=1", ("@r", requestId)));
+            Assert.Equal(_f.UserSchema, await ServerFixture.ScalarAsync(AuthConnection,
+                "SELECT schema_name FROM mcp_audit_log WHERE request_id=@r AND user_id=@u AND ok=1", ("@r", scopedRequestId), ("@u", _f.UserId)));
         }
         finally
         {
-            await ServerFixture.ExecAsync(AuthConnection, "DELETE FROM mcp_audit_log WHERE request_id=@r", ("@r", requestId));
+            await ServerFixture.ExecAsync(AuthConnection, "DELETE FROM mcp_audit_log WHERE request_id IN (@r, @s)", ("@r", requestId), ("@s", scopedRequestId));
         }
     }
 }
