@@ -1195,6 +1195,7 @@ public class BBT_TriggerTools
         normalized["persistValuesToDatabase"] = ReadBool(root, "persistValuesToDatabase") ?? ReadBool(root, "persist_values_to_database") ?? true;
 
         normalized["expression"] = expression;
+        if (root.TryGetProperty("debugOutputs", out var debugOutputs)) normalized["debugOutputs"] = debugOutputs;
 
         // Optional session passthrough
         if (root.TryGetProperty("session", out var session) && session.ValueKind == JsonValueKind.Object)

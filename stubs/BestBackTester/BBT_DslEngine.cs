@@ -387,11 +387,11 @@ public static class BBT_DslEngine
                 list.Add((Dec(row[1])!.Value, Dec(row[2]), Dec(row[3]), Dec(row[4])));
             }
 
-            // strike: the strike nearest to Strike; delta: the |delta| nearest to Delta.
+            // strike: the strike nearest to Strike; delta: the |delta| nearest to |Delta|.
             Func<(decimal Strike, decimal? Delta, decimal? Bid, decimal? Ask), decimal> distance = sel switch
             {
                 BBT_DslOptionStrikeSelector s => q => Math.Abs(q.Strike - s.Strike),
-                BBT_DslOptionDeltaSelector d => q => q.Delta is decimal delta ? Math.Abs(Math.Abs(delta) - d.Delta) : decimal.MaxValue,
+                BBT_DslOptionDeltaSelector d => q => q.Delta is decimal delta ? Math.Abs(Math.Abs(delta) - Math.Abs(d.Delta)) : decimal.MaxValue,
                 _ => throw new NotSupportedException("DSL: option_quote selector " + sel?.GetType().Name + " wird nicht unterstützt.")
             };
 
