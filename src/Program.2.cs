@@ -211,7 +211,8 @@ namespace DalvaRia
                     bool allowRunHeader = TryGetBoolHeader(ctx, "X-BBT-Allow-Run") ?? false;
                     bool allowDeletesHeader = TryGetBoolHeader(ctx, "X-BBT-Allow-Deletes") ?? false;
 
-                    if (requireApiKey)
+                    // X-BBT-UserId selects a user's schema, so it is taken only from a caller holding the API key.
+                    if (requireApiKey || userIdHeader is > 0)
                     {
                         // Fail-closed: if server public, don't pretend security.
                         if (string.IsNullOrWhiteSpace(mcpApiKey))
@@ -735,7 +736,7 @@ namespace DalvaRia
                                     case "allow_run_execution_tools":
                                         continue;
                                 }
-                                ctx[kv.Key] = kv.Value;
+                                ctx[kv.Key] = kv.Value?.DeepClone();
                             }
                         }
                     }

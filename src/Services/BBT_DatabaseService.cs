@@ -183,6 +183,16 @@ public partial class BBT_DatabaseService
         return list;
     }
 
+    /// <summary>The option type and criterion stored for a leg; null for an unknown leg.</summary>
+    public async Task<(string OptionType, string? CriterionName)?> GetLegOptionAndCriterionAsync(long legId)
+    {
+        await using var conn = await CreateOpenUserConnectionAsync();
+        await using var cmd = new MySqlCommand("SELECT option_type, criterion_name FROM strategy_leg WHERE id = @id", conn);
+        cmd.Parameters.AddWithValue("@id", legId);
+        await using var r = (MySqlDataReader)await cmd.ExecuteReaderAsync();
+        return await r.ReadAsync() ? (r.GetString("option_type"), NullableString(r, "criterion_name")) : null;
+    }
+
     public async Task<long> CreateLegAsync(long groupId, string executionType, string optionType, string criterionName, decimal criterionValue1,
         decimal criterionValue2, bool highestInRange, long? dependLegId, decimal? stopLossPct, decimal? takeProfitPct, bool stopLossUseHigh,
         decimal? slippage)

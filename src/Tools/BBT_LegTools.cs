@@ -274,10 +274,24 @@ public class BBT_LegTools
             }
         }
 
-        // Values go to the database as given. Unlike create_leg, this path has no criterion-name
-        // check, no "Leg to Leg" depend_leg_id check and no put/call sign adjustment. A put Delta
-        // update of 0.15 is therefore stored as 0.15. Setting a value and its clear flag together
-        // is resolved by UpdateLegAsync.
+        // Unlike create_leg, this path has no criterion-name check and no "Leg to Leg"
+        // depend_leg_id check. New values take create_leg's sign rule for the leg's (new or
+        // stored) option type and criterion, so a put Delta update of 0.15 is stored as -0.15.
+        // Setting a value and its clear flag together is resolved by UpdateLegAsync.
+        if (criterion_value1.HasValue || criterion_value2.HasValue)
+        {
+            var stored = await _db.GetLegOptionAndCriterionAsync(leg_id);
+            var signType = option_type ?? stored?.OptionType;
+            var signCriterion = criterion_name ?? stored?.CriterionName ?? "";
+            string[] signCriteria = { "Delta", "Leg to Leg Strike Offset", "Leg to Leg Strike Offset Closest", "Leg to Leg Strike MaxOffset maxPrice" };
+            if ((signType == "P" || signType == "C") && signCriteria.Any(c => c.Equals(signCriterion, StringComparison.OrdinalIgnoreCase)))
+            {
+                decimal Signed(decimal v) => signType == "P" ? -Math.Abs(v) : Math.Abs(v);
+                bool keepMaxPrice = signType == "P" && signCriterion.Equals("Leg to Leg Strike MaxOffset maxPrice", StringComparison.OrdinalIgnoreCase);
+                if (criterion_value1.HasValue) criterion_value1 = Signed(criterion_value1.Value);
+                if (criterion_value2.HasValue && !keepMaxPrice) criterion_value2 = Signed(criterion_value2.Value);
+            }
+        }
         bool updated = await _db.UpdateLegAsync(
             leg_id, execution_type, option_type, criterion_name, 
             criterion_value1, criterion_value2, highest_in_range, depend_leg_id, 

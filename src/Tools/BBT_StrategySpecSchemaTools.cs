@@ -87,13 +87,13 @@ namespace DalvaRia.Tools
                     types = new[] { "weekday", "date_range", "simple", "condition", "schedule", "interval" },
                     weekdayBitmask = new
                     {
-                        Montag = 1,
-                        Dienstag = 2,
-                        Mittwoch = 4,
-                        Donnerstag = 8,
-                        Freitag = 16,
-                        Samstag = 32,
-                        Sonntag = 64,
+                        Montag = 2,
+                        Dienstag = 4,
+                        Mittwoch = 8,
+                        Donnerstag = 16,
+                        Freitag = 32,
+                        Samstag = 64,
+                        Sonntag = 1,
                         examples = new[] { "Mo-Mi = 14", "Mo-Fr = 62", "Alle = 127" }
                     },
                     notes = new[]

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Globalization;
 using System.Text.Json;
 using MySql.Data.MySqlClient;
 using ModelContextProtocol.Server;
@@ -77,7 +78,7 @@ public class BBT_StrategyTools
             return BBT_ToolResult.Error("VALIDATION_ERROR", "Symbol darf nicht leer sein.");
 
         // ENTERPRISE: Validate date formats
-        if (!DateTime.TryParse(backtest_start_date, out var startDate))
+        if (!DateTime.TryParseExact(backtest_start_date, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var startDate))
         {
             return BBT_ToolResult.Error(
                 "VALIDATION_ERROR",
@@ -85,7 +86,7 @@ public class BBT_StrategyTools
                 new { backtest_start_date });
         }
 
-        if (!DateTime.TryParse(backtest_end_date, out var endDate))
+        if (!DateTime.TryParseExact(backtest_end_date, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var endDate))
         {
             return BBT_ToolResult.Error(
                 "VALIDATION_ERROR",
@@ -222,10 +223,9 @@ public class BBT_StrategyTools
             if (backtest_start_date != null) 
             {
                 // Each date is checked before anything is written, so an invalid date returns an
-                // error and neither the name, the symbol nor the config is stored. Unlike
-                // CreateStrategy, there is no check here that the end date comes after the start
-                // date.
-                if (!DateTime.TryParse(backtest_start_date, out _))
+                // error and neither the name, the symbol nor the config is stored. As in
+                // CreateStrategy, the end date must come after the start date (checked below).
+                if (!DateTime.TryParseExact(backtest_start_date, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
                 {
                     return BBT_ToolResult.Error(
                         "VALIDATION_ERROR",
@@ -237,7 +237,7 @@ public class BBT_StrategyTools
             
             if (backtest_end_date != null)
             {
-                if (!DateTime.TryParse(backtest_end_date, out _))
+                if (!DateTime.TryParseExact(backtest_end_date, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
                 {
                     return BBT_ToolResult.Error(
                         "VALIDATION_ERROR",
@@ -245,6 +245,17 @@ public class BBT_StrategyTools
                         new { backtest_end_date });
                 }
                 config["backtestEndDate"] = backtest_end_date;
+            }
+
+            if ((backtest_start_date != null || backtest_end_date != null)
+                && DateTime.TryParse(config.GetValueOrDefault("backtestStartDate")?.ToString(), out var newStart)
+                && DateTime.TryParse(config.GetValueOrDefault("backtestEndDate")?.ToString(), out var newEnd)
+                && newEnd <= newStart)
+            {
+                return BBT_ToolResult.Error(
+                    "VALIDATION_ERROR",
+                    "backtest_end_date muss nach backtest_start_date liegen.",
+                    new { backtest_start_date = newStart.ToString("yyyy-MM-dd"), backtest_end_date = newEnd.ToString("yyyy-MM-dd") });
             }
             
             // Values are stored as typed numbers and booleans. ShowStrategyDetails reads them with

@@ -1385,12 +1385,21 @@ public class BBT_TriggerTools
         [Description("AllowedTimeSpan in ms")] int allowed_time_span_ms = 0)
     {
         // Validate dates
-        if (!DateTime.TryParse(from_date, out _) || !DateTime.TryParse(to_date, out _))
+        if (!DateTime.TryParse(from_date, out var fromDt) || !DateTime.TryParse(to_date, out var toDt))
         {
             return BBT_ToolResult.Error("VALIDATION_ERROR", "Datum muss im Format 'YYYY-MM-DD' sein.", new { from_date, to_date });
         }
+        if (toDt < fromDt)
+        {
+            return BBT_ToolResult.Error("VALIDATION_ERROR", "to_date muss nach from_date liegen.", new { from_date, to_date });
+        }
 
-        var timesList = times_of_day.Split(',').Select(t => t.Trim()).ToList();
+        var timesList = (times_of_day ?? "").Split(',').Select(t => t.Trim()).ToList();
+        var badTime = timesList.FirstOrDefault(t => !TimeOnly.TryParse(t, out _));
+        if (badTime != null)
+        {
+            return BBT_ToolResult.Error("VALIDATION_ERROR", $"Ungültiges Zeitformat '{badTime}'. Verwende 'HH:mm' (z.B. '10:15').", new { time = badTime });
+        }
 
         // Build JSON with UniversalTrigger structure
         var mainTriggerJson = JsonSerializer.Serialize(new

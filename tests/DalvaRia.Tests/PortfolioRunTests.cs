@@ -296,7 +296,7 @@ VALUES (@r, @g, @g + 100, @ts, @open, @cm, @exit, 3, 0.1, @q, 'sell', 0, 'leg')"
     {
         var (status, body) = await _f.PostToolAsync("list_portfolios", new { limit = 1 });
         Assert.Equal(HttpStatusCode.OK, status);
-        var (scopedStatus, scoped) = await _f.PostToolAsync("list_portfolios", new { limit = 1 }, ("X-BBT-UserId", _f.UserId.ToString()));
+        var (scopedStatus, scoped) = await _f.PostToolAsync("list_portfolios", new { limit = 1 }, ("X-BBT-UserId", _f.UserId.ToString()), ("X-BBT-ApiKey", ServerFixture.ApiKey));
         Assert.Equal(HttpStatusCode.OK, scopedStatus);
         string requestId = body.GetProperty("requestId").GetString()!, scopedRequestId = scoped.GetProperty("requestId").GetString()!;
         try

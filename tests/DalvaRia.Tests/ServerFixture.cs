@@ -17,6 +17,8 @@ namespace DalvaRia.Tests;
 public sealed class ServerFixture : IAsyncLifetime
 {
     public const string RootConnection = "Server=127.0.0.1;Uid=root;Pwd=;";
+    /// <summary>The BBT_MCP_API_KEY of every server this fixture starts; X-BBT-UserId calls carry it.</summary>
+    public const string ApiKey = "test-api-key";
 
     private readonly List<Process> _processes = new();
     private readonly string _suffix = Guid.NewGuid().ToString("N")[..8];
@@ -58,6 +60,7 @@ public sealed class ServerFixture : IAsyncLifetime
             ["BBT_DB_CONNECTION"] = UserConnection,
             ["BBT_DATA_DB_SCHEMA"] = DataSchema,
             ["ASPNETCORE_ENVIRONMENT"] = "Development",
+            ["BBT_MCP_API_KEY"] = ApiKey,
         };
         foreach (var (k, v) in extraEnv) env[k] = v;
         return env;

@@ -48,10 +48,13 @@ public class ServerTests
         Assert.Equal(HttpStatusCode.Unauthorized,
             (await _f.PostToolAsync("list_strategies", null, ("X-BBT-Schema", _f.UserSchema))).Status);
         Assert.Equal(HttpStatusCode.Unauthorized,
-            (await _f.PostToolAsync("list_strategies", null, ("X-BBT-UserId", "999999999999"))).Status);
+            (await _f.PostToolAsync("list_strategies", null, ("X-BBT-UserId", "999999999999"), ("X-BBT-ApiKey", ServerFixture.ApiKey))).Status);
         Assert.Equal(HttpStatusCode.Forbidden,
-            (await _f.PostToolAsync("list_strategies", null,
-                ("X-BBT-UserId", _f.UserId.ToString()), ("X-BBT-Schema", "User_someone_else"))).Status);
+            (await _f.PostToolAsync("list_strategies", null, ("X-BBT-UserId", _f.UserId.ToString()), ("X-BBT-ApiKey", ServerFixture.ApiKey),
+                ("X-BBT-Schema", "User_someone_else"))).Status);
+        // A user's schema is taken only with the API key, also where no key is required otherwise.
+        Assert.Equal(HttpStatusCode.Unauthorized,
+            (await _f.PostToolAsync("list_strategies", null, ("X-BBT-UserId", _f.UserId.ToString()))).Status);
     }
 
     [Fact]

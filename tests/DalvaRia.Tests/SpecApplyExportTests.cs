@@ -192,6 +192,13 @@ public class SpecApplyExportTests
         Assert.Equal("cond", wouldDelete.GetProperty("triggers")[0].GetString());
         Assert.Equal(7, await RowsAsync(strategyId));
 
+        // The client's context_json intent 'create' (beside another field) means desired_state as well.
+        var viaContext = spec.DeepClone().AsObject();
+        viaContext.Remove("apply_mode");
+        var refusedViaContext = await _f.CallAsync("apply_strategy_spec",
+            new { spec_json = viaContext, context_json = new { note = "by hand", strategy_apply_intent = "create" } });
+        Assert.Equal("DELETES_NOT_ALLOWED", refusedViaContext.GetProperty("error").GetProperty("code").GetString());
+
         var deleted = Data(await ApplyAsync(spec, ("X-BBT-Allow-Deletes", "1")));
         Assert.Equal(1, Count(deleted, "deleted", "legs"));
         Assert.Equal(1, Count(deleted, "deleted", "triggers"));

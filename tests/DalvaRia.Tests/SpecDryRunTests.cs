@@ -67,7 +67,7 @@ public class SpecDryRunTests
     {
         var spec = PutCreditSpread();
         At(spec, "triggers", 1)["times_of_day"] = new JsonArray("10:15");
-        var data = await DryRunAsync(spec, false, ("X-BBT-UserId", _f.UserId.ToString()), ("X-BBT-Schema", _f.UserSchema));
+        var data = await DryRunAsync(spec, false, ("X-BBT-UserId", _f.UserId.ToString()), ("X-BBT-ApiKey", ServerFixture.ApiKey), ("X-BBT-Schema", _f.UserSchema));
         Assert.False(data.GetProperty("ok").GetBoolean());
         Assert.Equal("SPEC_CONDITION_TRIGGER_HAS_SCHEDULE_FIELDS", data.GetProperty("errorCode").GetString());
     }
@@ -87,7 +87,7 @@ public class SpecDryRunTests
     }
 
     [Fact]
-    public async Task SchemaListsCanonicalCriterionNames()
+    public async Task SchemaListsCanonicalCriterionNamesAndWeekdayBits()
     {
         var schema = await _f.CallAsync("get_strategy_spec_schema");
         var names = schema.GetProperty("data").GetProperty("leg").GetProperty("criterionNames")
@@ -95,6 +95,9 @@ public class SpecDryRunTests
         Assert.Equal(BBT_LegCriterionNameCatalog.CanonicalNames, names);
         Assert.Contains("Leg to Leg Strike Offset", names);
         Assert.DoesNotContain("Percentage (OTM)", names);
+        // The bits the trigger tools take: Sunday 1, Monday 2, ..., so Monday to Friday is 62.
+        var bits = schema.GetProperty("data").GetProperty("trigger").GetProperty("weekdayBitmask");
+        Assert.Equal(62, new[] { "Montag", "Dienstag", "Mittwoch", "Donnerstag", "Freitag" }.Sum(d => bits.GetProperty(d).GetInt32()));
     }
 
     [Fact]

@@ -160,6 +160,9 @@ public class StrategyBuildingTests
         Assert.Equal("Buy|-60.000000|null|1.500000|null|0|null|{}", await DbAsync(legRow, leg));
         await _f.CallAsync("update_leg", new { leg_id = leg, execution_type = "Sell", depend_leg_id = ref1, clear_stop_loss = true, clear_dsl_exit_json = true });
         Assert.Equal($"Sell|-60.000000|{ref1}|null|null|0|null|null", await DbAsync(legRow, leg));
+        // A put's new Delta is stored negative, as create_leg stores it.
+        await _f.CallAsync("update_leg", new { leg_id = ref1, criterion_value1 = 0.15 });
+        Assert.Equal(-0.15m, Convert.ToDecimal(await DbAsync("SELECT criterion_value1 FROM strategy_leg WHERE id=@id", ref1)));
         Assert.Equal("NO_CHANGES", await ErrorCodeAsync("update_leg", new { leg_id = leg }));
         Assert.Equal("NO_CHANGES", await ErrorCodeAsync("update_leg", new { leg_id = 999_999_999, slippage = 1 }));
 
@@ -308,7 +311,7 @@ public class StrategyBuildingTests
 
             var name = "Header " + Guid.NewGuid().ToString("N")[..8];
             var body = JsonSerializer.Serialize(new { name = "create_strategy", arguments = new { name } });
-            var (status, resp) = await ServerFixture.PostRawAsync(server, body, ("X-BBT-UserId", _f.UserId.ToString()));
+            var (status, resp) = await ServerFixture.PostRawAsync(server, body, ("X-BBT-UserId", _f.UserId.ToString()), ("X-BBT-ApiKey", ServerFixture.ApiKey));
             Assert.Equal(System.Net.HttpStatusCode.OK, status);
             var id = JsonDocument.Parse(resp.GetProperty("resultText").GetString()!).RootElement.GetProperty("id").GetInt64();
 
