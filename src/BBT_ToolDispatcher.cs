@@ -1,16 +1,7 @@
-using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Features;
-using Microsoft.AspNetCore.Routing;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Options;
 
 namespace DalvaRia
 {
@@ -25,14 +16,10 @@ namespace DalvaRia
         /// exists, and every call then returns an error string.
         /// </summary>
         private static readonly System.Reflection.MethodInfo? _executeToolMethod =
-#pragma warning disable CS0436
             typeof(Program).GetMethod("ExecuteTool", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
-#pragma warning restore CS0436
 
         private static readonly System.Reflection.MethodInfo? _getAvailableToolsMethod =
-#pragma warning disable CS0436
             typeof(Program).GetMethod("GetAvailableTools", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
-#pragma warning restore CS0436
 
         // Delegiert an das konkrete MCP-Tool-Ausführungssystem
         public static async Task<string> ExecuteToolAsync(IServiceProvider sp, string toolName, Dictionary<string, JsonElement> args)

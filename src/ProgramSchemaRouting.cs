@@ -1,26 +1,5 @@
-using System.Text.Json;
-using DalvaRia.Services;
-using DalvaRia.Specs;
-using DalvaRia.Tools;
-using MySql.Data.MySqlClient;
-using ModelContextProtocol.Server;
-using ModelContextProtocol.Protocol;
-using BestBackTester;
-
 namespace DalvaRia
 {
-    /// <summary>
-    /// MCP tool call request parameters.
-    /// </summary>
-    public class ToolCallRequest
-    {
-        [System.Text.Json.Serialization.JsonPropertyName("name")]
-        public string Name { get; set; } = "";
-
-        [System.Text.Json.Serialization.JsonPropertyName("arguments")]
-        public Dictionary<string, JsonElement>? Arguments { get; set; }
-    }
-
     internal static class ProgramSchemaRouting
     {
         /// <summary>
@@ -53,5 +32,4 @@ namespace DalvaRia
             return b.ConnectionString;
         }
     }
-
 }
