@@ -39,7 +39,7 @@ namespace DalvaRia
                 .Build();
 
             // Try to get connection string from config, fallback to env var or default
-            string configuredUserConn =
+            string? configuredUserConn =
                 cfg["BBT_DB_CONNECTION"] ??
                 cfg["env:BBT_DB_CONNECTION"] ??
                 cfg.GetConnectionString("Default");
@@ -71,7 +71,7 @@ namespace DalvaRia
             if (string.IsNullOrWhiteSpace(authDbSchemaName))
                 authDbSchemaName = "BBT";
 
-            // Optional: separate Data DB (SPX_* / event_typ). If not set, defaults to User DB (same connection).
+            // Optional: separate Data DB (SPX_* / event_typ). With neither set, the data tools report an error.
             string dataDbConnectionString = cfg["BBT_DATA_DB_CONNECTION"] ?? cfg["env:BBT_DATA_DB_CONNECTION"] ?? "";
             string dataDbSchemaName = cfg["BBT_DATA_DB_SCHEMA"] ?? cfg["env:BBT_DATA_DB_SCHEMA"] ?? "";
 
@@ -151,7 +151,6 @@ namespace DalvaRia
             builder.Services.AddSingleton<Tools.BBT_RunStatsTools>();
             builder.Services.AddSingleton<Tools.BBT_RunExecutionTools>();
             builder.Services.AddSingleton<Tools.BBT_HelpTools>();
-            builder.Services.AddSingleton<Tools.BBT_StrategySpecSchemaTools>();
 
             // bind mode: localhost (127.0.0.1) or any (0.0.0.0)
             string bindMode = (
@@ -390,7 +389,6 @@ namespace DalvaRia
                         customSp.AddSingleton(new Tools.BBT_LegGroupTools(customDb));
                         customSp.AddSingleton(new Tools.BBT_LegTools(customDb));
                         customSp.AddSingleton(new Tools.BBT_TriggerTools(customDb));
-                        customSp.AddSingleton(new Tools.BBT_EventTools(customDb, dataDbConnectionString, dataDbSchemaName));
 
                         // Apply/export/debug tools (apply_strategy_spec / export_strategy_spec / dry_run_apply_strategy_spec)
                         customSp.AddSingleton<Specs.BBT_StrategySpecParser>();
@@ -485,7 +483,7 @@ namespace DalvaRia
             app.MapGet("/mcp/tools/list", (IServiceProvider sp) =>
             {
                 var tools = BBT_ToolDispatcher.GetAvailableTools();
-                return Results.Json(new { tools = tools });
+                return Results.Json(new { tools });
             });
 
             app.MapGet("/mcp/version", () => Results.Ok(buildInfo));
@@ -686,9 +684,9 @@ namespace DalvaRia
         {
             // Keep only letters, digits, underscore
             var chars = username.Select(c => (char.IsLetterOrDigit(c) || c == '_') ? c : '_').ToArray();
-            var sanOrig = new string(chars).Trim('_');
-            if (string.IsNullOrWhiteSpace(sanOrig)) sanOrig = "user";
-            return "User_" + sanOrig;
+            var sanitized = new string(chars).Trim('_');
+            if (string.IsNullOrWhiteSpace(sanitized)) sanitized = "user";
+            return "User_" + sanitized;
         }
 
         private static Dictionary<string, JsonElement> InjectServerContextArgumentsIfApplicable(
@@ -791,15 +789,15 @@ namespace DalvaRia
 
             // Keep the prefix format stable: "[requestId] Tool-Aufruf: ..." already printed.
             // We append a compact FAIL line with key diagnostics.
-            var sp = string.IsNullOrWhiteSpace(requestedSchema) ? "" : $" schema='{requestedSchema}'";
+            var schemaPrefix = string.IsNullOrWhiteSpace(requestedSchema) ? "" : $" schema='{requestedSchema}'";
             if (parsed.Value.TryGetProperty("error", out var err))
             {
                 // error can be string or object
-                LogToStderr($"[{requestId}]{sp} TOOL FAIL '{toolName}': {err.GetRawText()}");
+                LogToStderr($"[{requestId}]{schemaPrefix} TOOL FAIL '{toolName}': {err.GetRawText()}");
             }
             else
             {
-                LogToStderr($"[{requestId}]{sp} TOOL FAIL '{toolName}': {parsed.Value.GetRawText()}");
+                LogToStderr($"[{requestId}]{schemaPrefix} TOOL FAIL '{toolName}': {parsed.Value.GetRawText()}");
             }
         }
 
@@ -975,13 +973,13 @@ namespace DalvaRia
             builder.Services.AddSingleton<Services.BBT_StrategySpecApplyService>();
             builder.Services.AddSingleton<Services.BBT_StrategySpecExportService>();
 
-            var mbuild = builder.Services.AddMcpServer()
+            var mcpBuilder = builder.Services.AddMcpServer()
                 .WithStdioServerTransport();
 
             // The SDK builds tool classes per call and ignores factory registrations, so the two
             // classes that need the Data-DB settings are served from their registered instances.
             var instanceToolTypes = new[] { typeof(Tools.BBT_IndicatorValueTools), typeof(Tools.BBT_EventTools) };
-            mbuild.WithTools(typeof(Program).Assembly.GetTypes().Where(t =>
+            mcpBuilder.WithTools(typeof(Program).Assembly.GetTypes().Where(t =>
                 t.IsDefined(typeof(McpServerToolTypeAttribute), false) && !instanceToolTypes.Contains(t)));
             foreach (var toolType in instanceToolTypes)
             {
@@ -1080,8 +1078,7 @@ namespace DalvaRia
 
                     if (string.Equals(toolName, "export_strategy_spec", StringComparison.OrdinalIgnoreCase))
                     {
-                        var result = await svcApply.ExportStrategySpec(GetLong(args, "strategy_id"));
-                        return result;
+                        return await svcApply.ExportStrategySpec(GetLong(args, "strategy_id"));
                     }
 
                     return $"Fehler: Unbekanntes Tool '{toolName}'";
@@ -1255,10 +1252,9 @@ namespace DalvaRia
                         ),
                         "lint_dsl_json" => await svcTrigger.LintDslJson(
                             dsl_json: GetJsonOrString(args, "dsl_json")),
-                            "get_dsl_schema" => await svcTrigger.GetDslSchema(),
-
-                            "explain_dsl_json" => await svcTrigger.ExplainDslJson(
-                                dsl_json: GetJsonOrString(args, "dsl_json")),
+                        "get_dsl_schema" => await svcTrigger.GetDslSchema(),
+                        "explain_dsl_json" => await svcTrigger.ExplainDslJson(
+                            dsl_json: GetJsonOrString(args, "dsl_json")),
                         "create_weekday_trigger" => await svcTrigger.CreateWeekdayTrigger(
                             GetLong(args, "indicator_id"),
                             GetString(args, "name", "Weekday Trigger"),
