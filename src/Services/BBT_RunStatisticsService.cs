@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Security.Cryptography;
 
 namespace DalvaRia.Services
 {
@@ -169,46 +168,45 @@ namespace DalvaRia.Services
 				double slippageWithToggle = settings.UseSlippage ? slippage : 0;
 				double feesWithToggle = settings.UseFees ? fees : 0;
 
-				double closeAbs;
+				double closePrice;
 				if (isGroup)
 				{
 					if (settings.CapNonOpeningLossesAtSL)
 					{
 						// With the cap on, a group closes at its recorded exit price, which can be
 						// signed; legs use its absolute value.
-						closeAbs = t.ExitPrice ?? 0;
+						closePrice = t.ExitPrice ?? 0;
 					}
 					else
 					{
 						double? signed = t.CloseSignedMid ?? t.CloseMid;
 						if (signed.HasValue && !double.IsNaN(signed.Value) && !double.IsInfinity(signed.Value))
 						{
-							closeAbs = signed.Value;
+							closePrice = signed.Value;
 						}
 						else
 						{
-							closeAbs = t.ExitPrice ?? 0;
+							closePrice = t.ExitPrice ?? 0;
 						}
 					}
 				}
 				else
 				{
-					double absForLossCap = t.CloseMid ?? double.NaN;
-					if (!settings.CapNonOpeningLossesAtSL && !double.IsNaN(absForLossCap) && !double.IsInfinity(absForLossCap))
+					double closeMid = t.CloseMid ?? double.NaN;
+					if (!settings.CapNonOpeningLossesAtSL && !double.IsNaN(closeMid) && !double.IsInfinity(closeMid))
 					{
-						closeAbs = absForLossCap;
+						closePrice = closeMid;
 					}
 					else
 					{
-						double exit = t.ExitPrice ?? 0;
-						closeAbs = Math.Abs(exit);
+						closePrice = Math.Abs(t.ExitPrice ?? 0);
 					}
 					var execType = (t.ExecutionType ?? "").ToLowerInvariant();
 					// A bought leg whose close mid is between 0 and 0.05 is treated as worthless,
 					// so the full premium paid is lost.
-					if (!settings.CapNonOpeningLossesAtSL && execType == "buy" && absForLossCap > 0 && absForLossCap < 0.05)
+					if (!settings.CapNonOpeningLossesAtSL && execType == "buy" && closeMid > 0 && closeMid < 0.05)
 					{
-						closeAbs = 0;
+						closePrice = 0;
 					}
 				}
 
@@ -227,7 +225,7 @@ namespace DalvaRia.Services
 					{
 						// Example: openMid 2.0, close 0.5, slippage 0.1, qty 1, multiplier 100,
 						// fees 3 gives (2.0-0.5-0.1)*100-3 = 137.
-						recalcPnl = JsMathRound((openMid - closeAbs - slippageWithToggle) * qty * multiplier - feesWithToggle);
+						recalcPnl = JsMathRound((openMid - closePrice - slippageWithToggle) * qty * multiplier - feesWithToggle);
 					}
 				}
 				else
@@ -244,7 +242,7 @@ namespace DalvaRia.Services
 						// Sells gain when price falls and buys when it rises, so a buy flips the
 						// sign of open minus close.
 						double execMultiplier = execType == "buy" ? -1 : 1;
-						double gross = (openMid - closeAbs) * execMultiplier - slippageWithToggle;
+						double gross = (openMid - closePrice) * execMultiplier - slippageWithToggle;
 						recalcPnl = JsMathRound(gross * qty * multiplier - feesWithToggle);
 					}
 				}
@@ -308,8 +306,7 @@ namespace DalvaRia.Services
 				agg.Fees += (trade.Fees ?? 0);
 			}
 
-			var list = byDay.Values.OrderBy(d => d.Date, StringComparer.Ordinal).ToList();
-			return list;
+			return byDay.Values.OrderBy(d => d.Date, StringComparer.Ordinal).ToList();
 		}
 
 		private static double AnnualizeReturnPercent(double returnPercent, List<BBT_RunDailyAggregation> dailyData)
@@ -509,18 +506,15 @@ namespace DalvaRia.Services
 				// - include if has LegRunId OR LegId OR exitType contains "leg"
 				bool hasLegRunId = t.LegRunId.HasValue;
 				bool hasLegId = t.LegId.HasValue;
-				string et = (t.ExitType ?? "").ToLowerInvariant();
+				string exitType = (t.ExitType ?? "").ToLowerInvariant();
 				// A leg qualifies by either id or an ExitType containing "leg", so other types
 				// with that substring are counted too.
-				bool isLeg = hasLegRunId || hasLegId || et.Contains("leg", StringComparison.Ordinal);
+				bool isLeg = hasLegRunId || hasLegId || exitType.Contains("leg", StringComparison.Ordinal);
 				if (!isLeg) continue;
 
 				long legKey = t.LegRunId ?? t.LegId ?? t.Id;
 				string key = legKey.ToString();
-				if (!legSet.Contains(key))
-				{
-					legSet.Add(key);
-				}
+				legSet.Add(key);
 
 				int pnl = JsMathRound(t.Pnl ?? 0);
 				// Wins and losses are counted per trade, while the total counts distinct keys, so

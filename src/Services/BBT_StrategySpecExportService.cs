@@ -71,16 +71,16 @@ public class BBT_StrategySpecExportService
         foreach (var g in await _db.ListLegGroupsAsync(strategyId))
         {
             var groupKey = KeyOf("leg_group", g.Id);
-            var o = new JsonObject { ["key"] = groupKey, ["name"] = g.Name, ["quantity"] = g.Quantity, ["contracts_factor"] = g.ContractsFactor };
-            Set(o, "min_dte_days", g.MinDteDays);
-            Set(o, "max_dte_days", g.MaxDteDays);
-            Set(o, "stop_loss_pct", Plain(g.StopLossPct));
-            Set(o, "take_profit_pct", Plain(g.TakeProfitPct));
-            o["stop_loss_use_high"] = g.StopLossUseHigh;
-            Set(o, "early_exit_ms", g.EarlyExitMs);
-            Set(o, "slippage", Plain(g.Slippage));
-            Set(o, "dsl_exit_json", ParseObject(g.DslExitJson));
-            legGroups.Add(o);
+            var legGroup = new JsonObject { ["key"] = groupKey, ["name"] = g.Name, ["quantity"] = g.Quantity, ["contracts_factor"] = g.ContractsFactor };
+            Set(legGroup, "min_dte_days", g.MinDteDays);
+            Set(legGroup, "max_dte_days", g.MaxDteDays);
+            Set(legGroup, "stop_loss_pct", Plain(g.StopLossPct));
+            Set(legGroup, "take_profit_pct", Plain(g.TakeProfitPct));
+            legGroup["stop_loss_use_high"] = g.StopLossUseHigh;
+            Set(legGroup, "early_exit_ms", g.EarlyExitMs);
+            Set(legGroup, "slippage", Plain(g.Slippage));
+            Set(legGroup, "dsl_exit_json", ParseObject(g.DslExitJson));
+            legGroups.Add(legGroup);
 
             foreach (var l in await _db.ListLegsAsync(g.Id))
             {
@@ -110,22 +110,22 @@ public class BBT_StrategySpecExportService
         foreach (var i in await _db.ListIndicatorsAsync(strategyId))
         {
             var indicatorKey = KeyOf("indicator", i.Id);
-            var dsl = i.Type == "BBT_DslIndicator";
-            var o = new JsonObject { ["key"] = indicatorKey, ["kind"] = dsl ? "dsl" : "data", ["name"] = i.Name };
-            Set(o, "accuracy_ms", i.AccuracyMs);
+            var isDsl = i.Type == "BBT_DslIndicator";
+            var indicator = new JsonObject { ["key"] = indicatorKey, ["kind"] = isDsl ? "dsl" : "data", ["name"] = i.Name };
+            Set(indicator, "accuracy_ms", i.AccuracyMs);
             var indicatorConfig = ParseObject(i.ConfigJson) ?? new JsonObject();
-            if (dsl)
+            if (isDsl)
             {
-                o["dsl_json"] = indicatorConfig;
+                indicator["dsl_json"] = indicatorConfig;
             }
             else
             {
                 foreach (var field in new[] { "data_source", "ema_field", "sma_field", "event_typ_id" })
                 {
-                    Copy(indicatorConfig, field, o, field);
+                    Copy(indicatorConfig, field, indicator, field);
                 }
             }
-            indicators.Add(o);
+            indicators.Add(indicator);
 
             foreach (var t in await _db.ListTriggersAsync(i.Id))
             {
