@@ -49,7 +49,7 @@ Return ist JSON-only mit ok + id_map + created/updated counts + warnings.")]
         {
             // A JSON string is taken as its text content, and an object or array as raw JSON. Any
             // other kind yields "", which is rejected below.
-            var specJsonText = NormalizeSpecJson(spec_json);
+            var specJsonText = NormalizeJsonArgument(spec_json);
 
             if (string.IsNullOrWhiteSpace(specJsonText))
             {
@@ -59,7 +59,7 @@ Return ist JSON-only mit ok + id_map + created/updated counts + warnings.")]
                     null);
             }
 
-            var contextText = NormalizeSpecJson(context_json.GetValueOrDefault());
+            var contextText = NormalizeJsonArgument(context_json.GetValueOrDefault());
             var ctx = BBT_ApplyContext.TryParse(contextText);
             // Defaults are injected before parsing, so the parser already sees apply_mode,
             // enterprise_policy, backtest dates and a generated key.
@@ -149,7 +149,7 @@ Return ist JSON-only mit ok + id_map + created/updated counts + warnings.")]
                     var ctxNode = JsonNode.Parse(contextJsonText);
                     // Copied only when the context value is a JSON object. DeepClone is needed
                     // because a node cannot belong to two parents.
-                    if (ctxNode is JsonObject ctxObj2 && ctxObj2["enterprise_policy"] is JsonObject ep)
+                    if (ctxNode is JsonObject ctxObj && ctxObj["enterprise_policy"] is JsonObject ep)
                     {
                         rootObj["enterprise_policy"] = ep.DeepClone();
                     }
@@ -212,16 +212,15 @@ Return ist JSON-only mit ok + id_map + created/updated counts + warnings.")]
                     string? nameStr = null;
                     try
                     {
-                        if (strategyObj["name"] is JsonValue nv)
-                            nv.TryGetValue<string>(out nameStr);
+                        if (strategyObj["name"] is JsonValue nameVal)
+                            nameVal.TryGetValue<string>(out nameStr);
                     }
                     catch { }
 
                     // Throws InvalidOperationException when request_id has no letters or digits,
                     // for example "---". The exception is not caught on the way out of the tool
                     // method.
-                    var generatedKey = GenerateStrategyKey(nameStr, ctx?.RequestId);
-                    strategyObj["key"] = generatedKey;
+                    strategyObj["key"] = GenerateStrategyKey(nameStr, ctx?.RequestId);
                 }
             }
 
@@ -263,16 +262,16 @@ Return ist JSON-only mit ok + id_map + created/updated counts + warnings.")]
         /// An omitted context_json is default(JsonElement), whose kind is Undefined, so it yields
         /// "".
         /// </summary>
-        private static string NormalizeSpecJson(JsonElement specJsonElement)
+        private static string NormalizeJsonArgument(JsonElement element)
         {
-            if (specJsonElement.ValueKind == JsonValueKind.String)
+            if (element.ValueKind == JsonValueKind.String)
             {
-                return specJsonElement.GetString() ?? string.Empty;
+                return element.GetString() ?? string.Empty;
             }
 
-            if (specJsonElement.ValueKind == JsonValueKind.Object || specJsonElement.ValueKind == JsonValueKind.Array)
+            if (element.ValueKind == JsonValueKind.Object || element.ValueKind == JsonValueKind.Array)
             {
-                return specJsonElement.GetRawText();
+                return element.GetRawText();
             }
 
             return string.Empty;

@@ -34,10 +34,9 @@ namespace DalvaRia.Tools
         [Description("Listet alle Event-Typen (event_typ) aus der Data-DB. Use-Case: 'FED' -> event_typ_id auflösen.")]
         public async Task<string> ListEventTypes()
         {
-            var resolveError = "";
             // When the result is blank, resolveError always carries a message from
             // ResolveEffectiveDataDbConnectionString.
-            var effectiveDataConnectionString = ResolveEffectiveDataDbConnectionString(out resolveError);
+            var effectiveDataConnectionString = ResolveEffectiveDataDbConnectionString(out var resolveError);
             if (string.IsNullOrWhiteSpace(effectiveDataConnectionString))
             {
                 return JsonSerializer.Serialize(new
@@ -83,8 +82,7 @@ namespace DalvaRia.Tools
                 return JsonSerializer.Serialize(new { ok = false, error = "query darf nicht leer sein." }, new JsonSerializerOptions { WriteIndented = true });
             }
 
-            var resolveError = "";
-            var effectiveDataConnectionString = ResolveEffectiveDataDbConnectionString(out resolveError);
+            var effectiveDataConnectionString = ResolveEffectiveDataDbConnectionString(out var resolveError);
             if (string.IsNullOrWhiteSpace(effectiveDataConnectionString))
             {
                 return JsonSerializer.Serialize(new
@@ -147,7 +145,7 @@ namespace DalvaRia.Tools
         /// connection string with Database switched to the configured schema, otherwise null plus a
         /// message in error.
         /// </summary>
-        private string ResolveEffectiveDataDbConnectionString(out string error)
+        private string? ResolveEffectiveDataDbConnectionString(out string? error)
         {
             error = null;
 

@@ -84,7 +84,7 @@ public sealed class BBT_IndicatorValueTools
             // unsupported instead of throwing.
             indicatorType = reader.IsDBNull(reader.GetOrdinal("type")) ? "" : reader.GetString("type");
             indicatorConfigJson = reader.IsDBNull(reader.GetOrdinal("config_json")) ? null : reader.GetString("config_json");
-            accuracyMs = reader.IsDBNull(reader.GetOrdinal("accuracy_ms")) ? null : (int?)reader.GetInt32("accuracy_ms");
+            accuracyMs = reader.IsDBNull(reader.GetOrdinal("accuracy_ms")) ? null : reader.GetInt32("accuracy_ms");
         }
 
         // The comparison ignores case, so 'bbt_dslindicator' is accepted as well.
@@ -505,18 +505,18 @@ public sealed class BBT_IndicatorValueTools
             // ends up reported as missing below.
             using var doc = JsonDocument.Parse(strategyConfigJson);
             var root = doc.RootElement;
-            if (root.TryGetProperty("backtestStartDate", out var s1) && s1.ValueKind == JsonValueKind.String)
+            if (root.TryGetProperty("backtestStartDate", out var startProp) && startProp.ValueKind == JsonValueKind.String)
             {
-                var str = s1.GetString();
+                var str = startProp.GetString();
                 if (!string.IsNullOrWhiteSpace(str) && DateOnly.TryParse(str, out var d))
                 {
                     startDate = d;
                 }
             }
 
-            if (root.TryGetProperty("backtestEndDate", out var s2) && s2.ValueKind == JsonValueKind.String)
+            if (root.TryGetProperty("backtestEndDate", out var endProp) && endProp.ValueKind == JsonValueKind.String)
             {
-                var str = s2.GetString();
+                var str = endProp.GetString();
                 if (!string.IsNullOrWhiteSpace(str) && DateOnly.TryParse(str, out var d))
                 {
                     endDate = d;

@@ -130,7 +130,7 @@ public class BBT_LegTools
         // auto_adjusted_sign can be computed by comparison after the flip.
         decimal adjustedValue2 = criterion_value2;
         
-        // Criteria that require sign adjustment for PUTs
+        // Criteria whose values take the option type's sign (puts negative, calls positive)
         string[] criteriaRequiringSignAdjustment = { "Delta", "Leg to Leg Strike Offset", "Leg to Leg Strike Offset Closest", "Leg to Leg Strike MaxOffset maxPrice" };
         bool needsSignAdjustment = criteriaRequiringSignAdjustment.Any(c => 
             c.Equals(criterion_name, StringComparison.OrdinalIgnoreCase));
@@ -321,7 +321,7 @@ public class BBT_LegTools
         if (stop_loss_use_high.HasValue) changes.Add($"StopLossUseHigh: {stop_loss_use_high}");
         if (slippage.HasValue) changes.Add($"Slippage: ${slippage}");
         if (dsl_exit_json != null) changes.Add("DSL Exit: gesetzt");
-            if (clear_depend_leg) changes.Add("DependLeg: entfernt");
+        if (clear_depend_leg) changes.Add("DependLeg: entfernt");
         if (clear_stop_loss) changes.Add("StopLoss: entfernt");
         if (clear_take_profit) changes.Add("TakeProfit: entfernt");
         if (clear_stop_loss_use_high) changes.Add("StopLossUseHigh: reset false");

@@ -127,18 +127,18 @@ Wenn 0 oder mehrere Treffer: gibt candidates zurück (AI soll dann nachfragen)."
 
         // This line is only reached with exactly one match, so index 0 is the resolved strategy.
         var resolved = candidates[0];
-        var enqueue = await _databaseService.EnqueueStrategyRunAsync(resolved.Id, user_id, priority);
+        var enqueueResult = await _databaseService.EnqueueStrategyRunAsync(resolved.Id, user_id, priority);
 
         // The resolved strategy is returned as well, so a name that was matched only by contains
         // can be checked afterwards.
         var payload = new
         {
-            ok = enqueue.Ok,
-            jobId = enqueue.JobId,
-            position = enqueue.Position,
-            note = enqueue.Note,
-            error = enqueue.Error,
-            runningRunId = enqueue.RunningRunId,
+            ok = enqueueResult.Ok,
+            jobId = enqueueResult.JobId,
+            position = enqueueResult.Position,
+            note = enqueueResult.Note,
+            error = enqueueResult.Error,
+            runningRunId = enqueueResult.RunningRunId,
             resolvedStrategy = new
             {
                 id = resolved.Id,

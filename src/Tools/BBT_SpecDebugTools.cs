@@ -53,13 +53,13 @@ namespace DalvaRia.Tools
             string rawJson = spec.RootRaw.GetRawText();
 
             // Canonicalization
-            if (BBT_StrategySpecCanonicalizer.TryCanonicalizeRedundantGateIndicators(rawJson, out var canonicalized, out var log))
+            if (BBT_StrategySpecCanonicalizer.TryCanonicalizeRedundantGateIndicators(rawJson, out var gateCanonicalized, out var gateLog))
             {
-                canonicalizationLog.AddRange(log);
+                canonicalizationLog.AddRange(gateLog);
                 // The canonicalized text is parsed again because the schedule-host step and the
                 // preflight validator both work on the new spec. A result that no longer parses
                 // ends the dry run instead of being validated.
-                if (!_parser.TryParseV1(canonicalized, out spec, out _, out _, out _))
+                if (!_parser.TryParseV1(gateCanonicalized, out spec, out _, out _, out _))
                 {
                     return BBT_ToolResult.Error("SPEC_CANONICALIZE_FAILED", "Canonicalizer produced invalid spec (gate).", null);
                 }
@@ -68,10 +68,10 @@ namespace DalvaRia.Tools
 
             // This step runs on the output of the gate canonicalization, so the order of the two
             // steps decides which input each one sees.
-            if (BBT_StrategySpecCanonicalizer.TryCanonicalizeRedundantScheduleHosts(rawJson, out var canonicalized2, out var log2))
+            if (BBT_StrategySpecCanonicalizer.TryCanonicalizeRedundantScheduleHosts(rawJson, out var hostCanonicalized, out var hostLog))
             {
-                canonicalizationLog.AddRange(log2);
-                if (!_parser.TryParseV1(canonicalized2, out spec, out _, out _, out _))
+                canonicalizationLog.AddRange(hostLog);
+                if (!_parser.TryParseV1(hostCanonicalized, out spec, out _, out _, out _))
                 {
                     return BBT_ToolResult.Error("SPEC_CANONICALIZE_FAILED", "Canonicalizer produced invalid spec (schedule host).", null);
                 }
@@ -82,7 +82,7 @@ namespace DalvaRia.Tools
             var preflight = _validator.Validate(spec);
 
             // AutoRepair loop
-            string repairedJson = null;
+            string? repairedJson = null;
             if (!preflight.IsOk)
             {
                 // At most two repair passes are made. The loop stops early when no fix applies,

@@ -50,7 +50,7 @@ namespace DalvaRia.Tools
                     required = new[] { "key", "group_key", "execution_type", "option_type", "criterion_name", "criterion_value1" },
                     executionTypes = new[] { "Buy", "Sell" },
                     optionTypes = new[] { "P", "C" },
-                    criterionNames = DalvaRia.Specs.BBT_LegCriterionNameCatalog.CanonicalNames,
+                    criterionNames = BBT_LegCriterionNameCatalog.CanonicalNames,
                     optional = new[] { "name", "criterion_value2", "highest_in_range", "depend_leg_key", "stop_loss_pct", "take_profit_pct", "stop_loss_use_high", "slippage", "dsl_exit_json" },
                     notes = new[]
                     {
@@ -113,9 +113,7 @@ namespace DalvaRia.Tools
             // The result is built with its own ok/data envelope and serialized with indentation
             // instead of going through the shared tool result helper. It is returned
             // synchronously, wrapped in a completed task.
-            var response = JsonSerializer.Serialize(new { ok = true, data = schema }, new JsonSerializerOptions { WriteIndented = true });
-
-            return Task.FromResult(response);
+            return Task.FromResult(JsonSerializer.Serialize(new { ok = true, data = schema }, new JsonSerializerOptions { WriteIndented = true }));
         }
     }
 }

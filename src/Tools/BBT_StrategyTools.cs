@@ -315,7 +315,7 @@ public class BBT_StrategyTools
         // Strategy Settings (ConfigJSON)
         if (!string.IsNullOrEmpty(strategy.ConfigJson))
         {
-            result += $"\n--- Strategy Settings ---\n";
+            result += "\n--- Strategy Settings ---\n";
             try
             {
                 // Any parse failure, or a value of the wrong JSON kind (for example trade_fee
@@ -350,7 +350,7 @@ public class BBT_StrategyTools
         }
         else
         {
-            result += $"\n⚠️ WARNUNG: Keine Strategy Settings (config_json ist leer)!\n";
+            result += "\n⚠️ WARNUNG: Keine Strategy Settings (config_json ist leer)!\n";
         }
         
         result += "\n";

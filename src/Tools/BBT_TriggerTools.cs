@@ -1,9 +1,7 @@
 using System.ComponentModel;
-using System.Globalization;
 using ModelContextProtocol.Server;
 using DalvaRia.Services;
 using BestBackTester;
-using MySql.Data.MySqlClient;
 using System.Text.Json;
 
 namespace DalvaRia.Tools;
@@ -304,15 +302,15 @@ public class BBT_TriggerTools
             {
                 root = dslSpec;
             }
-            else if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("dsl_spec", out var dslSpec2))
+            else if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("dsl_spec", out var dslSpecSnake))
             {
-                root = dslSpec2;
+                root = dslSpecSnake;
             }
 
             if (root.ValueKind != JsonValueKind.Object) return false;
-            if (!root.TryGetProperty("outputType", out var ot) || ot.ValueKind != JsonValueKind.String) return false;
+            if (!root.TryGetProperty("outputType", out var outputTypeEl) || outputTypeEl.ValueKind != JsonValueKind.String) return false;
 
-            var raw = (ot.GetString() ?? "").Trim();
+            var raw = (outputTypeEl.GetString() ?? "").Trim();
             if (raw.Length == 0) return false;
 
             if (!string.Equals(raw, "Decimal", StringComparison.OrdinalIgnoreCase)
@@ -403,9 +401,9 @@ public class BBT_TriggerTools
             {
                 root = dslSpec;
             }
-            else if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("dsl_spec", out var dslSpec2))
+            else if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("dsl_spec", out var dslSpecSnake))
             {
-                root = dslSpec2;
+                root = dslSpecSnake;
             }
 
             if (root.ValueKind != JsonValueKind.Object) return false;
@@ -480,7 +478,7 @@ public class BBT_TriggerTools
             case "opening_range":
             case "session_value":
             case "ema":
-                if (element.TryGetProperty("expr", out var ex)) WalkExpr(ex, path + ".expr", problems);
+                if (element.TryGetProperty("expr", out var exprEl)) WalkExpr(exprEl, path + ".expr", problems);
                 break;
             case "const":
                 break;
@@ -501,9 +499,9 @@ public class BBT_TriggerTools
             {
                 root = dslSpec;
             }
-            else if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("dsl_spec", out var dslSpec2))
+            else if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("dsl_spec", out var dslSpecSnake))
             {
-                root = dslSpec2;
+                root = dslSpecSnake;
             }
 
             if (root.ValueKind != JsonValueKind.Object) return false;
@@ -646,7 +644,7 @@ public class BBT_TriggerTools
 
         try
         {
-            var spec = BestBackTester.BBT_DslSpec.ParseFromConfigJson(dsl_json);
+            var spec = BBT_DslSpec.ParseFromConfigJson(dsl_json);
 
             var sources = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var explanation = ExplainExpression(spec.Expression, sources);
@@ -670,14 +668,14 @@ public class BBT_TriggerTools
         }
     }
 
-    private static List<string> CollectDslWarnings(BestBackTester.BBT_DslExpression expression)
+    private static List<string> CollectDslWarnings(BBT_DslExpression expression)
     {
         var warnings = new List<string>();
         Walk(expression, warnings);
         return warnings;
     }
 
-    private static (List<string> unknownSources, List<string> unknownFields) CollectDslHardValidation(BestBackTester.BBT_DslExpression expression)
+    private static (List<string> unknownSources, List<string> unknownFields) CollectDslHardValidation(BBT_DslExpression expression)
     {
         var allowedSources = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -727,52 +725,52 @@ public class BBT_TriggerTools
             }
         }
 
-        void WalkExpr(BestBackTester.BBT_DslExpression expr)
+        void WalkExpr(BBT_DslExpression expr)
         {
             switch (expr)
             {
-                case BestBackTester.BBT_DslSourceExpression src:
+                case BBT_DslSourceExpression src:
                     ValidateSource(src);
                     break;
-                case BestBackTester.BBT_DslSessionValueExpression sess:
+                case BBT_DslSessionValueExpression sess:
                     WalkExpr(sess.Expression);
                     break;
-                case BestBackTester.BBT_DslUnaryExpression un:
+                case BBT_DslUnaryExpression un:
                     WalkExpr(un.Argument);
                     break;
-                case BestBackTester.BBT_DslBinaryExpression bin:
+                case BBT_DslBinaryExpression bin:
                     WalkExpr(bin.Left);
                     WalkExpr(bin.Right);
                     break;
-                case BestBackTester.BBT_DslCrossUpExpression cu:
+                case BBT_DslCrossUpExpression cu:
                     WalkExpr(cu.Left);
                     WalkExpr(cu.Right);
                     break;
-                case BestBackTester.BBT_DslCrossDownExpression cd:
+                case BBT_DslCrossDownExpression cd:
                     WalkExpr(cd.Left);
                     WalkExpr(cd.Right);
                     break;
-                case BestBackTester.BBT_DslIfExpression ifx:
+                case BBT_DslIfExpression ifx:
                     WalkExpr(ifx.Condition);
                     WalkExpr(ifx.ThenExpression);
                     WalkExpr(ifx.ElseExpression);
                     break;
-                case BestBackTester.BBT_DslShiftExpression sh:
+                case BBT_DslShiftExpression sh:
                     WalkExpr(sh.Expression);
                     break;
-                case BestBackTester.BBT_DslRollingExpression rol:
+                case BBT_DslRollingExpression rol:
                     WalkExpr(rol.Expression);
                     break;
-                case BestBackTester.BBT_DslPctChangeExpression pc:
+                case BBT_DslPctChangeExpression pc:
                     WalkExpr(pc.Expression);
                     break;
-                case BestBackTester.BBT_DslEmaExpression ema:
+                case BBT_DslEmaExpression ema:
                     WalkExpr(ema.Expression);
                     break;
-                case BestBackTester.BBT_DslOpeningRangeExpression or:
+                case BBT_DslOpeningRangeExpression or:
                     WalkExpr(or.Expression);
                     break;
-                case BestBackTester.BBT_DslIntradayBucketStatExpression ibs:
+                case BBT_DslIntradayBucketStatExpression ibs:
                 {
                     var ds = (ibs.DataSource ?? "").Trim();
                     if (!allowedSources.Contains(ds))
@@ -781,7 +779,7 @@ public class BBT_TriggerTools
                     }
                     break;
                 }
-                case BestBackTester.BBT_DslOptionQuoteExpression:
+                case BBT_DslOptionQuoteExpression:
                     break;
             }
         }
@@ -791,16 +789,16 @@ public class BBT_TriggerTools
         return (unknownSources.OrderBy(s => s).ToList(), unknownFields.OrderBy(s => s).ToList());
     }
 
-    private static void Walk(BestBackTester.BBT_DslExpression expression, List<string> warnings)
+    private static void Walk(BBT_DslExpression expression, List<string> warnings)
     {
         switch (expression)
         {
-            case BestBackTester.BBT_DslIntradayBucketStatExpression:
+            case BBT_DslIntradayBucketStatExpression:
                 break;
 
-            case BestBackTester.BBT_DslIfExpression ifx:
-                if (ifx.ThenExpression is BestBackTester.BBT_DslConstantBoolExpression thenB
-                    && ifx.ElseExpression is BestBackTester.BBT_DslConstantBoolExpression elseB
+            case BBT_DslIfExpression ifx:
+                if (ifx.ThenExpression is BBT_DslConstantBoolExpression thenB
+                    && ifx.ElseExpression is BBT_DslConstantBoolExpression elseB
                     && thenB.Value && !elseB.Value)
                 {
                     warnings.Add("Unnötiges Muster: if(Bedingung){true}else{false}. Nutze direkt die Bedingung als Bool.");
@@ -810,7 +808,7 @@ public class BBT_TriggerTools
                 Walk(ifx.ElseExpression, warnings);
                 break;
 
-            case BestBackTester.BBT_DslBinaryExpression bin:
+            case BBT_DslBinaryExpression bin:
                 if (string.Equals(bin.Operator, "sub", StringComparison.OrdinalIgnoreCase)
                     && LooksLikeSessionOpenOnMinuteSource(bin.Left)
                     && LooksLikePrevSessionCloseOnMinuteSource(bin.Right))
@@ -835,10 +833,10 @@ public class BBT_TriggerTools
                 {
                     if (TryGetConstantDecimal(bin.Left, out _) || TryGetConstantDecimal(bin.Right, out _))
                     {
-                        var t = TryGetConstantDecimal(bin.Left, out var leftConst)
+                        var threshold = TryGetConstantDecimal(bin.Left, out var leftConst)
                             ? leftConst
                             : TryGetConstantDecimal(bin.Right, out var rightConst) ? rightConst : 0m;
-                        if (t > 0m && t < 1m)
+                        if (threshold > 0m && threshold < 1m)
                         {
                             warnings.Add("Hinweis zu Prozent: pct_change liefert einen BRUCH (z.B. 0.001 = 0.1%). Wenn du im Text Prozent meinst, nutze '0.1%' (String) oder const.unit='percent' bzw. teile durch 100.");
                         }
@@ -846,11 +844,11 @@ public class BBT_TriggerTools
                 }
 
                 if (string.Equals(bin.Operator, "gt", StringComparison.OrdinalIgnoreCase)
-                    && bin.Left is BestBackTester.BBT_DslBinaryExpression gapMul
+                    && bin.Left is BBT_DslBinaryExpression gapMul
                     && string.Equals(gapMul.Operator, "sub", StringComparison.OrdinalIgnoreCase)
                     && LooksLikeSessionOpenOnMinuteSource(gapMul.Left)
                     && LooksLikePrevSessionCloseOnMinuteSource(gapMul.Right)
-                    && bin.Right is BestBackTester.BBT_DslConstantExpression)
+                    && bin.Right is BBT_DslConstantExpression)
                 {
                     warnings.Add("Overnight-Gap mit Schwellwert erkannt, aber Basis ist SPX_MINUTE. Für professionelle, exakte Werte nutze SPX_EOD open/close.");
                 }
@@ -859,40 +857,40 @@ public class BBT_TriggerTools
                 Walk(bin.Right, warnings);
                 break;
 
-            case BestBackTester.BBT_DslCrossUpExpression cu:
+            case BBT_DslCrossUpExpression cu:
                 Walk(cu.Left, warnings);
                 Walk(cu.Right, warnings);
                 break;
-            case BestBackTester.BBT_DslCrossDownExpression cd:
+            case BBT_DslCrossDownExpression cd:
                 Walk(cd.Left, warnings);
                 Walk(cd.Right, warnings);
                 break;
 
-            case BestBackTester.BBT_DslUnaryExpression un:
+            case BBT_DslUnaryExpression un:
                 Walk(un.Argument, warnings);
                 break;
 
-            case BestBackTester.BBT_DslShiftExpression sh:
+            case BBT_DslShiftExpression sh:
                 Walk(sh.Expression, warnings);
                 break;
 
-            case BestBackTester.BBT_DslRollingExpression r:
+            case BBT_DslRollingExpression r:
                 Walk(r.Expression, warnings);
                 break;
 
-            case BestBackTester.BBT_DslPctChangeExpression pc:
+            case BBT_DslPctChangeExpression pc:
                 Walk(pc.Expression, warnings);
                 break;
 
-            case BestBackTester.BBT_DslEmaExpression ema:
+            case BBT_DslEmaExpression ema:
                 Walk(ema.Expression, warnings);
                 break;
 
-            case BestBackTester.BBT_DslOpeningRangeExpression or:
+            case BBT_DslOpeningRangeExpression or:
                 Walk(or.Expression, warnings);
                 break;
 
-            case BestBackTester.BBT_DslSessionValueExpression sess:
+            case BBT_DslSessionValueExpression sess:
                 Walk(sess.Expression, warnings);
                 break;
         }
@@ -907,25 +905,25 @@ public class BBT_TriggerTools
         };
     }
 
-    private static bool LooksLikeSessionOpenOnMinuteSource(BestBackTester.BBT_DslExpression expr)
+    private static bool LooksLikeSessionOpenOnMinuteSource(BBT_DslExpression expr)
     {
-        if (expr is not BestBackTester.BBT_DslSessionValueExpression sess) return false;
+        if (expr is not BBT_DslSessionValueExpression sess) return false;
         if (!string.Equals(sess.Mode, "session_open", StringComparison.OrdinalIgnoreCase)) return false;
-        if (sess.Expression is not BestBackTester.BBT_DslSourceExpression src) return false;
+        if (sess.Expression is not BBT_DslSourceExpression src) return false;
         return string.Equals(src.DataSource, "SPX_MINUTE", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool LooksLikePrevSessionCloseOnMinuteSource(BestBackTester.BBT_DslExpression expr)
+    private static bool LooksLikePrevSessionCloseOnMinuteSource(BBT_DslExpression expr)
     {
-        if (expr is not BestBackTester.BBT_DslSessionValueExpression sess) return false;
+        if (expr is not BBT_DslSessionValueExpression sess) return false;
         if (!string.Equals(sess.Mode, "prev_session_close", StringComparison.OrdinalIgnoreCase)) return false;
-        if (sess.Expression is not BestBackTester.BBT_DslSourceExpression src) return false;
+        if (sess.Expression is not BBT_DslSourceExpression src) return false;
         return string.Equals(src.DataSource, "SPX_MINUTE", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool TryGetConstantDecimal(BestBackTester.BBT_DslExpression expr, out decimal value)
+    private static bool TryGetConstantDecimal(BBT_DslExpression expr, out decimal value)
     {
-        if (expr is BestBackTester.BBT_DslConstantExpression c)
+        if (expr is BBT_DslConstantExpression c)
         {
             value = c.Value;
             return true;
@@ -934,24 +932,24 @@ public class BBT_TriggerTools
         return false;
     }
 
-    private static bool LooksLikePctChangeOrAbsPctChange(BestBackTester.BBT_DslExpression expr)
+    private static bool LooksLikePctChangeOrAbsPctChange(BBT_DslExpression expr)
     {
-        if (expr is BestBackTester.BBT_DslPctChangeExpression) return true;
-        if (expr is BestBackTester.BBT_DslUnaryExpression un && string.Equals(un.Operator, "abs", StringComparison.OrdinalIgnoreCase) && un.Argument is BestBackTester.BBT_DslPctChangeExpression)
+        if (expr is BBT_DslPctChangeExpression) return true;
+        if (expr is BBT_DslUnaryExpression un && string.Equals(un.Operator, "abs", StringComparison.OrdinalIgnoreCase) && un.Argument is BBT_DslPctChangeExpression)
         {
             return true;
         }
         return false;
     }
 
-    private static bool LooksLikeOpeningRangeTrailingWindowPattern(BestBackTester.BBT_DslBinaryExpression bin)
+    private static bool LooksLikeOpeningRangeTrailingWindowPattern(BBT_DslBinaryExpression bin)
     {
         if (!IsComparison(bin.Operator))
         {
             return false;
         }
 
-        var div = (bin.Left as BestBackTester.BBT_DslBinaryExpression) ?? (bin.Right as BestBackTester.BBT_DslBinaryExpression);
+        var div = (bin.Left as BBT_DslBinaryExpression) ?? (bin.Right as BBT_DslBinaryExpression);
         if (div == null || !string.Equals(div.Operator, "div", StringComparison.OrdinalIgnoreCase))
         {
             return false;
@@ -962,7 +960,7 @@ public class BBT_TriggerTools
             return false;
         }
 
-        if (div.Left is not BestBackTester.BBT_DslBinaryExpression sub || !string.Equals(sub.Operator, "sub", StringComparison.OrdinalIgnoreCase))
+        if (div.Left is not BBT_DslBinaryExpression sub || !string.Equals(sub.Operator, "sub", StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
@@ -974,12 +972,12 @@ public class BBT_TriggerTools
         return maxN.Value == minN.Value;
     }
 
-    private static bool LooksLikeRollingExtremumOnMinuteSource(BestBackTester.BBT_DslExpression expr, string expectedOp, out int? windowSize)
+    private static bool LooksLikeRollingExtremumOnMinuteSource(BBT_DslExpression expr, string expectedOp, out int? windowSize)
     {
         windowSize = null;
-        if (expr is not BestBackTester.BBT_DslRollingExpression r) return false;
+        if (expr is not BBT_DslRollingExpression r) return false;
         if (!string.Equals(r.Operator, expectedOp, StringComparison.OrdinalIgnoreCase)) return false;
-        if (r.Expression is not BestBackTester.BBT_DslSourceExpression src) return false;
+        if (r.Expression is not BBT_DslSourceExpression src) return false;
         if (!string.Equals(src.DataSource, "SPX_MINUTE", StringComparison.OrdinalIgnoreCase)) return false;
 
         if (!string.Equals(r.Window.Unit, "minute", StringComparison.OrdinalIgnoreCase) && !string.Equals(r.Window.Unit, "minutes", StringComparison.OrdinalIgnoreCase))
@@ -991,64 +989,64 @@ public class BBT_TriggerTools
         return windowSize is > 0;
     }
 
-    private static string ExplainExpression(BestBackTester.BBT_DslExpression expression, ISet<string> sources)
+    private static string ExplainExpression(BBT_DslExpression expression, ISet<string> sources)
     {
         switch (expression)
         {
-            case BestBackTester.BBT_DslConstantExpression c:
+            case BBT_DslConstantExpression c:
                 return c.Value.ToString();
 
-            case BestBackTester.BBT_DslConstantBoolExpression cb:
+            case BBT_DslConstantBoolExpression cb:
                 return cb.Value ? "WAHR" : "FALSCH";
 
-            case BestBackTester.BBT_DslSourceExpression src:
+            case BBT_DslSourceExpression src:
                 sources.Add(src.DataSource);
                 return ExplainSource(src);
 
-            case BestBackTester.BBT_DslSessionValueExpression sess:
+            case BBT_DslSessionValueExpression sess:
                 return ExplainSessionValue(sess, sources);
 
-            case BestBackTester.BBT_DslSessionMsExpression:
+            case BBT_DslSessionMsExpression:
                 return "Zeit seit Session-Open (ms)";
 
-            case BestBackTester.BBT_DslMsOfDayExpression:
+            case BBT_DslMsOfDayExpression:
                 return "Zeit seit Tagesbeginn (ms)";
 
-            case BestBackTester.BBT_DslUnaryExpression un:
+            case BBT_DslUnaryExpression un:
                 return ExplainUnary(un, sources);
 
-            case BestBackTester.BBT_DslBinaryExpression bin:
+            case BBT_DslBinaryExpression bin:
                 return ExplainBinary(bin, sources);
 
-            case BestBackTester.BBT_DslCrossUpExpression cu:
+            case BBT_DslCrossUpExpression cu:
                 return $"Cross-Up: ({ExplainExpression(cu.Left, sources)}) kreuzt ({ExplainExpression(cu.Right, sources)}) nach oben";
 
-            case BestBackTester.BBT_DslCrossDownExpression cd:
+            case BBT_DslCrossDownExpression cd:
                 return $"Cross-Down: ({ExplainExpression(cd.Left, sources)}) kreuzt ({ExplainExpression(cd.Right, sources)}) nach unten";
 
-            case BestBackTester.BBT_DslIfExpression ifx:
+            case BBT_DslIfExpression ifx:
                 return $"WENN ({ExplainExpression(ifx.Condition, sources)}) DANN ({ExplainExpression(ifx.ThenExpression, sources)}) SONST ({ExplainExpression(ifx.ElseExpression, sources)})";
 
-            case BestBackTester.BBT_DslShiftExpression sh:
+            case BBT_DslShiftExpression sh:
                 var shOff = sh.Offset.Minutes is not null ? $"{sh.Offset.Minutes} Minuten" : $"{sh.Offset.Sessions ?? 0} Sessions";
                 return ExplainExpression(sh.Expression, sources) + " vor " + shOff;
 
-            case BestBackTester.BBT_DslRollingExpression rol:
+            case BBT_DslRollingExpression rol:
                 return $"{rol.Operator.ToUpperInvariant()} über Fenster ({rol.Window.Size} {rol.Window.Unit}) von {ExplainExpression(rol.Expression, sources)}";
 
-            case BestBackTester.BBT_DslPctChangeExpression pc:
+            case BBT_DslPctChangeExpression pc:
                 var pcOff = pc.Offset.Minutes is not null ? $"{pc.Offset.Minutes} Minuten" : $"{pc.Offset.Sessions ?? 0} Sessions";
                 return $"prozentuale Veränderung von {ExplainExpression(pc.Expression, sources)} gegenüber vor {pcOff}";
 
-            case BestBackTester.BBT_DslEmaExpression ema:
+            case BBT_DslEmaExpression ema:
                 return $"EMA({ema.Period}) von {ExplainExpression(ema.Expression, sources)} (continuous, kein Tages-Reset)";
 
-            case BestBackTester.BBT_DslOpeningRangeExpression or:
+            case BBT_DslOpeningRangeExpression or:
                 var mode = (or.Mode ?? "points").Trim().ToLowerInvariant();
                 var modeText = mode == "percent_of_open" ? "als Prozent vom Open" : "in Punkten";
                 return $"Opening-Range (High-Low) der ersten {or.Minutes} Minuten ab Session-Open {modeText} von {ExplainExpression(or.Expression, sources)}";
 
-            case BestBackTester.BBT_DslOptionQuoteExpression oq:
+            case BBT_DslOptionQuoteExpression oq:
             {
                 return $"Optionswert {oq.Field} ({oq.Granularity}) über Selector {oq.Selector.GetType().Name}";
             }
@@ -1057,7 +1055,7 @@ public class BBT_TriggerTools
         return "(unbekannter Ausdruck: " + expression.GetType().Name + ")";
     }
 
-    private static string ExplainSource(BestBackTester.BBT_DslSourceExpression src)
+    private static string ExplainSource(BBT_DslSourceExpression src)
     {
         if (string.Equals(src.DataSource, "SPX_EOD", StringComparison.OrdinalIgnoreCase))
         {
@@ -1112,22 +1110,22 @@ public class BBT_TriggerTools
         return src.DataSource + (src.Field is null ? "" : " (" + src.Field + ")");
     }
 
-    private static string ExplainSessionValue(BestBackTester.BBT_DslSessionValueExpression sess, ISet<string> sources)
+    private static string ExplainSessionValue(BBT_DslSessionValueExpression sess, ISet<string> sources)
     {
         var inner = ExplainExpression(sess.Expression, sources);
-        var m = sess.Mode.Trim().ToLowerInvariant();
+        var mode = sess.Mode.Trim().ToLowerInvariant();
 
-        return m switch
+        return mode switch
         {
             "session_open" => $"Erster Wert des Tages ({inner})",
             "session_close" => $"Letzter Wert des Tages ({inner})",
             "prev_session_close" => $"Schlusskurs vom vorherigen Handelstag ({inner})",
             "next_session_open" => $"Eröffnungskurs vom nächsten Handelstag ({inner})",
-            _ => $"{m}({inner})"
+            _ => $"{mode}({inner})"
         };
     }
 
-    private static string ExplainUnary(BestBackTester.BBT_DslUnaryExpression unary, ISet<string> sources)
+    private static string ExplainUnary(BBT_DslUnaryExpression unary, ISet<string> sources)
     {
         var op = unary.Operator.Trim().ToLowerInvariant();
         var arg = ExplainExpression(unary.Argument, sources);
@@ -1141,7 +1139,7 @@ public class BBT_TriggerTools
         };
     }
 
-    private static string ExplainBinary(BestBackTester.BBT_DslBinaryExpression bin, ISet<string> sources)
+    private static string ExplainBinary(BBT_DslBinaryExpression bin, ISet<string> sources)
     {
         var op = bin.Operator.Trim().ToLowerInvariant();
         var left = ExplainExpression(bin.Left, sources);
@@ -1172,7 +1170,7 @@ public class BBT_TriggerTools
         if (root.ValueKind == JsonValueKind.Object)
         {
             if (root.TryGetProperty("dslSpec", out var wrapped)) root = wrapped;
-            else if (root.TryGetProperty("dsl_spec", out var wrapped2)) root = wrapped2;
+            else if (root.TryGetProperty("dsl_spec", out var wrappedSnake)) root = wrappedSnake;
         }
 
         if (root.ValueKind != JsonValueKind.Object)
@@ -1777,7 +1775,7 @@ public class BBT_TriggerTools
             weekDayBitMask = 62
         };
 
-        // Wrapper decision
+        // Always wrapped in BBT_IntervalTrigger; 1 ms interval when no min gap is set
         int wrapperIntervalMs = (min_gap_minutes > 0) ? (min_gap_minutes * 60000) : 1;
         int? maxHitsPerDay = (max_hits_per_day <= 0) ? null : max_hits_per_day;
 
@@ -2049,13 +2047,8 @@ public class BBT_TriggerTools
         if (indicators.Count == 0)
         {
             return BBT_ToolResult.Ok(
-                "indicator_trigger_list",
-                null,
-                null,
-                null,
-                null,
-                null,
-                new
+                entityType: "indicator_trigger_list",
+                items: new
                 {
                     strategy_id,
                     indicators = Array.Empty<object>()
@@ -2107,13 +2100,8 @@ public class BBT_TriggerTools
         }
 
         return BBT_ToolResult.Ok(
-            "indicator_trigger_list",
-            null,
-            null,
-            null,
-            null,
-            null,
-            new
+            entityType: "indicator_trigger_list",
+            items: new
             {
                 strategy_id,
                 indicators = indicatorPayload.ToArray()
@@ -2227,7 +2215,7 @@ public class BBT_TriggerTools
     {
         var violations = new List<object>();
 
-        // Parse LegGroups
+        // LegGroups and their legs
         var legGroups = await _db.ListLegGroupsAsync(strategy_id);
         int legsTotal = 0;
         foreach (var group in legGroups)
@@ -2270,18 +2258,17 @@ public class BBT_TriggerTools
                 }
                 catch
                 {
-                    // Best-effort only. If parsing fails, do not hard-crash semantic validation.
+                    // Best-effort only; never fail the semantic validation here.
                 }
             }
         }
 
         // Indicators + triggers
         var indicators = await _db.ListIndicatorsAsync(strategy_id);
-        var triggersByIndicator = new Dictionary<long, List<DalvaRia.Services.TriggerInfo>>();
+        var triggersByIndicator = new Dictionary<long, List<TriggerInfo>>();
         foreach (var ind in indicators)
         {
-            var triggers = await _db.ListTriggersAsync(ind.Id);
-            triggersByIndicator[ind.Id] = triggers;
+            triggersByIndicator[ind.Id] = await _db.ListTriggersAsync(ind.Id);
         }
 
         int scheduleTriggers = 0;
@@ -2421,12 +2408,12 @@ public class BBT_TriggerTools
 
         try
         {
-            var j = JsonSerializer.Deserialize<JsonElement>(triggerJson);
-            if (j.ValueKind != JsonValueKind.Object) return false;
+            var root = JsonSerializer.Deserialize<JsonElement>(triggerJson);
+            if (root.ValueKind != JsonValueKind.Object) return false;
 
-            if (!j.TryGetProperty("fireType", out var fireTypeEl) || fireTypeEl.ValueKind != JsonValueKind.Number) return false;
-            if (!j.TryGetProperty("mainTriggerType", out var mainTypeEl) || mainTypeEl.ValueKind != JsonValueKind.String) return false;
-            if (!j.TryGetProperty("mainTriggerJson", out var mainJsonEl) || mainJsonEl.ValueKind != JsonValueKind.String) return false;
+            if (!root.TryGetProperty("fireType", out var fireTypeEl) || fireTypeEl.ValueKind != JsonValueKind.Number) return false;
+            if (!root.TryGetProperty("mainTriggerType", out var mainTypeEl) || mainTypeEl.ValueKind != JsonValueKind.String) return false;
+            if (!root.TryGetProperty("mainTriggerJson", out var mainJsonEl) || mainJsonEl.ValueKind != JsonValueKind.String) return false;
 
             parsed = (fireTypeEl.GetInt32(), mainTypeEl.GetString() ?? "", mainJsonEl.GetString() ?? "{}");
             return true;
@@ -2486,9 +2473,9 @@ public class BBT_TriggerTools
 
         try
         {
-            var j = JsonSerializer.Deserialize<JsonElement>(triggerJson);
-            if (j.ValueKind != JsonValueKind.Object) return null;
-            if (!j.TryGetProperty("mainTriggerType", out var mainTypeEl)) return null;
+            var root = JsonSerializer.Deserialize<JsonElement>(triggerJson);
+            if (root.ValueKind != JsonValueKind.Object) return null;
+            if (!root.TryGetProperty("mainTriggerType", out var mainTypeEl)) return null;
             return mainTypeEl.ValueKind == JsonValueKind.String ? mainTypeEl.GetString() : null;
         }
         catch
@@ -2503,9 +2490,9 @@ public class BBT_TriggerTools
 
         try
         {
-            var j = JsonSerializer.Deserialize<JsonElement>(triggerJson);
-            if (j.ValueKind != JsonValueKind.Object) return 1;
-            if (!j.TryGetProperty("fireType", out var fireTypeEl)) return 1;
+            var root = JsonSerializer.Deserialize<JsonElement>(triggerJson);
+            if (root.ValueKind != JsonValueKind.Object) return 1;
+            if (!root.TryGetProperty("fireType", out var fireTypeEl)) return 1;
             return fireTypeEl.ValueKind == JsonValueKind.Number ? fireTypeEl.GetInt32() : 1;
         }
         catch
@@ -2528,7 +2515,7 @@ public class BBT_TriggerTools
             || string.Equals(mainTriggerType, "BBT_IntervalTrigger", StringComparison.OrdinalIgnoreCase);
     }
 
-    private static bool HasScheduleTrigger(long indicatorId, Dictionary<long, List<DalvaRia.Services.TriggerInfo>> triggersByIndicator)
+    private static bool HasScheduleTrigger(long indicatorId, Dictionary<long, List<TriggerInfo>> triggersByIndicator)
     {
         if (!triggersByIndicator.TryGetValue(indicatorId, out var triggers)) return false;
 
