@@ -38,7 +38,7 @@ internal static class BBT_DslParser
         if (root.ValueKind == JsonValueKind.Object)
         {
             if (root.TryGetProperty("dslSpec", out var wrapped)) root = wrapped;
-            else if (root.TryGetProperty("dsl_spec", out var wrapped2)) root = wrapped2;
+            else if (root.TryGetProperty("dsl_spec", out var wrappedSnake)) root = wrappedSnake;
         }
 
         if (root.ValueKind != JsonValueKind.Object)

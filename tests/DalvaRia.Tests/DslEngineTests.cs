@@ -79,7 +79,7 @@ public class DslEngineTests
     public async Task WithoutDataDatabaseTheToolsSaySo()
     {
         var server = await _f.StartServerAsync(("BBT_DATA_DB_SCHEMA", ""));
-        foreach (var (tool, args, flag) in new (string, object, string)[]
+        foreach (var (tool, args, okProperty) in new (string, object, string)[]
                  {
                      ("list_event_types", new { }, "ok"),
                      ("resolve_event_type_id", new { query = "FED" }, "ok"),
@@ -88,7 +88,7 @@ public class DslEngineTests
         {
             var (_, body) = await ServerFixture.PostRawAsync(server, JsonSerializer.Serialize(new { name = tool, arguments = args }));
             var result = JsonDocument.Parse(body.GetProperty("resultText").GetString()!).RootElement;
-            Assert.False(result.GetProperty(flag).GetBoolean());
+            Assert.False(result.GetProperty(okProperty).GetBoolean());
             Assert.StartsWith("Daten-DB ist nicht konfiguriert", result.GetProperty("error").GetString());
         }
     }

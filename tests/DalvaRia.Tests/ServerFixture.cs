@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
@@ -163,16 +162,16 @@ public sealed class ServerFixture : IAsyncLifetime
         await conn.OpenAsync();
         await using var cmd = new MySqlCommand(sql, conn);
         foreach (var (n, v) in parameters) cmd.Parameters.AddWithValue(n, v);
-        var v2 = await cmd.ExecuteScalarAsync();
-        return v2 is DBNull ? null : v2;
+        var result = await cmd.ExecuteScalarAsync();
+        return result is DBNull ? null : result;
     }
 
     private static int FreePort()
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
         return port;
     }
 
